@@ -74,6 +74,7 @@ namespace ObdeTor.Addin
                 case 0x28: s.Append("Down"); break;
                 case 0xDB: s.Append("["); break;
                 case 0xDD: s.Append("]"); break;
+                case 0xC0: s.Append("`"); break;
                 default: s.Append((char)b.Vk); break;
             }
             return s.ToString();

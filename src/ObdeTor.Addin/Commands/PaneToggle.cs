@@ -319,7 +319,7 @@ namespace ObdeTor.Addin.Commands
             var ours = FindDescendant(main, OurGroup, ControlType.Group) != null;
             foreach (var t in mine)
             {
-                var isOurs = Automation.Compare(t, shown);
+                var isOurs = System.Windows.Automation.Automation.Compare(t, shown);
                 if (ours ? !isOurs : isOurs) return t;
             }
             return null;
