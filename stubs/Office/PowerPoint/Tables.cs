@@ -1,0 +1,328 @@
+// Stand-in for PowerPoint's object model: tables (Table, Rows/Row, Columns/Column, Cell). Columns keep
+// their widths; a row is as high as it was set or as its text needs, whichever is more.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Office.Core;
+
+namespace Microsoft.Office.Interop.PowerPoint
+{
+    public class Table
+    {
+        internal readonly Shape Frame;
+        internal readonly List<float> ColW = new List<float>();
+        internal readonly List<float> RowH = new List<float>();
+        private readonly Cell[,] _cells;
+        private PpDirection _direction = PpDirection.ppDirectionLeftToRight;
+        internal string StyleId = "{5C22544A-7EE6-4342-B048-85BDC9FD1C3A}";
+
+        internal Table(Shape frame, int rows, int cols, float colWidth, float rowHeight)
+        {
+            Frame = frame;
+            for (int c = 0; c < cols; c++) ColW.Add(colWidth);
+            for (int r = 0; r < rows; r++) RowH.Add(rowHeight);
+            _cells = new Cell[rows + 1, cols + 1];
+            for (int r = 1; r <= rows; r++)
+                for (int c = 1; c <= cols; c++)
+                    _cells[r, c] = new Cell(this, r, c);
+        }
+
+        internal Table CloneFor(Shape frame)
+        {
+            var t = new Table(frame, RowH.Count, ColW.Count, 0f, 0f);
+            for (int c = 0; c < ColW.Count; c++) t.ColW[c] = ColW[c];
+            for (int r = 0; r < RowH.Count; r++) t.RowH[r] = RowH[r];
+            t._direction = _direction;
+            t.StyleId = StyleId;
+            for (int r = 1; r <= RowH.Count; r++)
+                for (int c = 1; c <= ColW.Count; c++)
+                    t._cells[r, c].CopyFrom(_cells[r, c]);
+            return t;
+        }
+
+        internal int RowCount { get { return RowH.Count; } }
+        internal int ColCount { get { return ColW.Count; } }
+
+        public Rows Rows { get { return new Rows(this); } }
+        public Columns Columns { get { return new Columns(this); } }
+
+        public Cell Cell(int Row, int Column)
+        {
+            if (Row < 1 || Row > RowCount || Column < 1 || Column > ColCount) throw Errors.OutOfRange();
+            return _cells[Row, Column];
+        }
+
+        public PpDirection TableDirection
+        {
+            get { return _direction; }
+            set { _direction = value == PpDirection.ppDirectionRightToLeft ? value : PpDirection.ppDirectionLeftToRight; }
+        }
+
+        /// <summary>Records the table style; the stand-in draws no style.</summary>
+        public void ApplyStyle(string StyleID = "", bool SaveFormatting = false)
+        {
+            if (!string.IsNullOrEmpty(StyleID)) StyleId = StyleID;
+        }
+
+        /// <summary>Stand-in extra: selects a block of cells, as dragging across them does.</summary>
+        public void SelectCells(int FirstRow, int FirstColumn, int LastRow, int LastColumn)
+        {
+            var list = new List<int[]>();
+            for (int r = Math.Min(FirstRow, LastRow); r <= Math.Max(FirstRow, LastRow); r++)
+                for (int c = Math.Min(FirstColumn, LastColumn); c <= Math.Max(FirstColumn, LastColumn); c++)
+                {
+                    Cell(r, c);
+                    list.Add(new[] { r, c });
+                }
+            Cell first = Cell(Math.Min(FirstRow, LastRow), Math.Min(FirstColumn, LastColumn));
+            TextBody body = first.Shape.Frame.Body;
+            Shape.WindowFor(Frame).Selection.SetCells(this, list, new TextRange(body, 0, body.Length, 1));
+        }
+
+        internal float TotalWidth()
+        {
+            return ColW.Sum();
+        }
+
+        internal float TotalHeight()
+        {
+            float h = 0f;
+            for (int r = 1; r <= RowCount; r++) h += RowHeight(r);
+            return h;
+        }
+
+        /// <summary>The row's height: as set, or what its single-row cells' text needs.</summary>
+        internal float RowHeight(int r)
+        {
+            float h = RowH[r - 1];
+            for (int c = 1; c <= ColCount; c++)
+            {
+                Cell cell = _cells[r, c];
+                if (cell.AnchorR != r || cell.AnchorC != c || cell.SpanR != 1) continue;
+                float w = 0f;
+                for (int k = c; k < c + cell.SpanC; k++) w += ColW[k - 1];
+                h = Math.Max(h, cell.OwnShape.Frame.NeededHeight(w));
+            }
+            return h;
+        }
+
+        internal void ScaleTo(float w, float h)
+        {
+            float tw = TotalWidth(), th = TotalHeight();
+            if (tw > 0) for (int c = 0; c < ColCount; c++) ColW[c] = ColW[c] * w / tw;
+            if (th > 0)
+            {
+                var eff = new List<float>();
+                for (int r = 1; r <= RowCount; r++) eff.Add(RowHeight(r));
+                for (int r = 0; r < RowCount; r++) RowH[r] = eff[r] * h / th;
+            }
+        }
+
+        /// <summary>[left, top, width, height] of the block anchored at (r, c).</summary>
+        internal float[] Box(int r, int c, int spanR, int spanC)
+        {
+            float before = 0f, w = 0f, top = 0f, h = 0f;
+            for (int k = 1; k < c; k++) before += ColW[k - 1];
+            for (int k = c; k < c + spanC; k++) w += ColW[k - 1];
+            for (int k = 1; k < r; k++) top += RowHeight(k);
+            for (int k = r; k < r + spanR; k++) h += RowHeight(k);
+            float left = _direction == PpDirection.ppDirectionRightToLeft
+                ? Frame.Left + TotalWidth() - before - w
+                : Frame.Left + before;
+            return new[] { left, Frame.Top + top, w, h };
+        }
+
+        internal Cell Raw(int r, int c)
+        {
+            return _cells[r, c];
+        }
+    }
+
+    public class Cell
+    {
+        internal readonly Table Table;
+        internal readonly int R, C;
+        internal int AnchorR, AnchorC, SpanR = 1, SpanC = 1;
+        internal Shape OwnShape;
+
+        internal Cell(Table table, int r, int c)
+        {
+            Table = table;
+            R = r;
+            C = c;
+            AnchorR = r;
+            AnchorC = c;
+            OwnShape = Shape.CreateCell(table.Frame.Host, this);
+        }
+
+        internal void CopyFrom(Cell o)
+        {
+            AnchorR = o.AnchorR;
+            AnchorC = o.AnchorC;
+            SpanR = o.SpanR;
+            SpanC = o.SpanC;
+            OwnShape = o.OwnShape.CloneCellFor(this);
+        }
+
+        internal Cell Anchor { get { return Table.Raw(AnchorR, AnchorC); } }
+
+        internal float[] Box()
+        {
+            Cell a = Anchor;
+            return Table.Box(a.R, a.C, a.SpanR, a.SpanC);
+        }
+
+        /// <summary>The cell's shape; every cell of a merged block gives the block's shape.</summary>
+        public Shape Shape { get { return Anchor.OwnShape; } }
+
+        /// <summary>True when the table is selected as a shape, or this cell is among the selected cells.</summary>
+        public bool Selected
+        {
+            get
+            {
+                Application app = Table.Frame.Host.Pres == null ? null : Table.Frame.Host.Pres.App;
+                DocumentWindow win = app == null ? null : app.ActiveWindowOrNull;
+                return win != null && win.Presentation == Table.Frame.Host.Pres && win.Selection.HasCell(Table, R, C);
+            }
+        }
+
+        /// <summary>Selects this cell (its text), as clicking into it and selecting the cell does.</summary>
+        public void Select()
+        {
+            TextBody body = Shape.Frame.Body;
+            Shape.WindowFor(Table.Frame).Selection.SetCells(Table, new List<int[]> { new[] { R, C } }, new TextRange(body, 0, body.Length, 1));
+        }
+
+        /// <summary>Merges the block between this cell and MergeTo into one cell (real API); the texts
+        /// of the other cells are appended as paragraphs.</summary>
+        public void Merge(Cell MergeTo)
+        {
+            int r0 = Math.Min(Anchor.R, MergeTo.Anchor.R), c0 = Math.Min(Anchor.C, MergeTo.Anchor.C);
+            int r1 = Math.Max(R, MergeTo.R), c1 = Math.Max(C, MergeTo.C);
+            Cell a = Table.Raw(r0, c0);
+            TextBody body = a.OwnShape.Frame.Body;
+            for (int r = r0; r <= r1; r++)
+                for (int c = c0; c <= c1; c++)
+                {
+                    Cell x = Table.Raw(r, c);
+                    if (x != a && x.AnchorR == r && x.AnchorC == c && x.OwnShape.Frame.Body.Length > 0)
+                    {
+                        string t = x.OwnShape.Frame.Body.Text;
+                        body.Replace(body.Length, 0, body.Length > 0 ? "\r" + t : t);
+                        x.OwnShape.Frame.Body.Replace(0, x.OwnShape.Frame.Body.Length, "");
+                    }
+                    x.AnchorR = r0;
+                    x.AnchorC = c0;
+                }
+            a.SpanR = r1 - r0 + 1;
+            a.SpanC = c1 - c0 + 1;
+        }
+    }
+
+    public class Rows : IEnumerable<Row>
+    {
+        private readonly Table _table;
+
+        internal Rows(Table table)
+        {
+            _table = table;
+        }
+
+        public int Count { get { return _table.RowCount; } }
+
+        public Row this[int Index]
+        {
+            get
+            {
+                if (Index < 1 || Index > Count) throw Errors.OutOfRange();
+                return new Row(_table, Index);
+            }
+        }
+
+        public IEnumerator<Row> GetEnumerator()
+        {
+            for (int i = 1; i <= Count; i++) yield return new Row(_table, i);
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class Row
+    {
+        private readonly Table _table;
+        private readonly int _index;
+
+        internal Row(Table table, int index)
+        {
+            _table = table;
+            _index = index;
+        }
+
+        public float Height
+        {
+            get { return _table.RowHeight(_index); }
+            set
+            {
+                if (value < 0) throw new ArgumentException("The specified value is out of range.");
+                _table.RowH[_index - 1] = value;
+            }
+        }
+    }
+
+    public class Columns : IEnumerable<Column>
+    {
+        private readonly Table _table;
+
+        internal Columns(Table table)
+        {
+            _table = table;
+        }
+
+        public int Count { get { return _table.ColCount; } }
+
+        public Column this[int Index]
+        {
+            get
+            {
+                if (Index < 1 || Index > Count) throw Errors.OutOfRange();
+                return new Column(_table, Index);
+            }
+        }
+
+        public IEnumerator<Column> GetEnumerator()
+        {
+            for (int i = 1; i <= Count; i++) yield return new Column(_table, i);
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class Column
+    {
+        private readonly Table _table;
+        private readonly int _index;
+
+        internal Column(Table table, int index)
+        {
+            _table = table;
+            _index = index;
+        }
+
+        public float Width
+        {
+            get { return _table.ColW[_index - 1]; }
+            set
+            {
+                if (value < 0) throw new ArgumentException("The specified value is out of range.");
+                _table.ColW[_index - 1] = value;
+            }
+        }
+    }
+}
