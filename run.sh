@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # bash run.sh build          builds the add-in, the stand-ins and the tests
-# bash run.sh test           builds, then runs the tests under Mono and Xvfb
+# bash run.sh test [args]    builds, then runs the tests under Mono and Xvfb (args go to the xunit runner)
 # bash run.sh start [deck]   builds, then starts the stand-in PowerPoint with the add-in on a deck
 set -u
 cd "$(dirname "$0")"
@@ -26,7 +26,7 @@ case "${1:-test}" in
     home=$(mktemp -d)   # the per-user registry, log and temp files of the run start empty
     out=$(mktemp)
     HOME="$home" XDG_CONFIG_HOME="$home/.config" display mono "$runner" \
-      tests/ObdeTor.Addin.Tests/bin/Debug/net48/ObdeTor.Addin.Tests.dll -noshadow -parallel none -nologo -xml "$out" 2>&1
+      tests/ObdeTor.Addin.Tests/bin/Debug/net48/ObdeTor.Addin.Tests.dll -noshadow -parallel none -nologo -xml "$out" "${@:2}" 2>&1
     code=$?
     total=$(grep -o 'total="[0-9]*"' "$out" | head -1 | tr -dc 0-9)
     failed=$(grep -o 'failed="[0-9]*"' "$out" | head -1 | tr -dc 0-9)
