@@ -73,6 +73,19 @@ namespace ObdeTor.Addin.Tests
             return App;
         }
 
+        /// <summary>Unloads the add-in and loads it again after start-up, as PowerPoint's COM Add-ins dialog does.</summary>
+        public void Restart()
+        {
+            Ui(() =>
+            {
+                Array custom = new object[0];
+                _connect.OnDisconnection(ext_DisconnectMode.ext_dm_UserClosed, ref custom);
+                var addin = new COMAddIn();
+                _connect.OnConnection(App, ext_ConnectMode.ext_cm_AfterStartup, addin, ref custom);
+                Automation = (IAutomation)addin.Object;
+            });
+        }
+
         public PowerPoint.Slide Slide => App.ActivePresentation.Slides[1];
 
         public PowerPoint.Shape Box(string name, float left, float top, float width, float height, string text = null)
@@ -206,6 +219,12 @@ namespace ObdeTor.Addin.Tests
                 Ui(() => StubPumpTimers());
                 Thread.Sleep(20);
             } while (DateTime.UtcNow < end);
+        }
+
+        /// <summary>Pumps the due timers once, returning at once so that a dialog a timer opens can be answered.</summary>
+        public IAsyncResult PumpBegin()
+        {
+            return Begin(() => StubPumpTimers() >= 0);
         }
 
         public void Dispose()

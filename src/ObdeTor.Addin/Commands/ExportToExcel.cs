@@ -70,7 +70,9 @@ namespace ObdeTor.Addin.Commands
                 string size = grid.Count + "x" + cols;
                 WF.Clipboard.SetText(Text());
 
-                Type excelType = Type.GetTypeFromProgID("Excel.Application");
+                Type excelType = null;
+                try { excelType = Type.GetTypeFromProgID("Excel.Application"); }
+                catch (Exception ex) { Log.Error("ExportToExcel: Excel.Application", ex); }   // no COM activation here
                 if (excelType == null)
                 {
                     LastOutcome = "copied " + size + "; Excel not installed";
