@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
@@ -20,7 +19,6 @@ namespace ObdeTor.Host
         private sealed class RibbonControl : IRibbonControl { public string Id { get; set; } }
         private sealed class RibbonUI : IRibbonUI { }
 
-        private readonly DeckFile _deck;
         private readonly FlowLayoutPanel _ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Padding = new Padding(2) };
         private readonly SlideView _view = new SlideView { Dock = DockStyle.Fill };
         private readonly ToolTip _tips = new ToolTip { AutoPopDelay = 20000 };
@@ -35,9 +33,9 @@ namespace ObdeTor.Host
         /// <summary>Raised once the add-in has had OnStartupComplete.</summary>
         public event EventHandler Started;
 
-        public HostForm(string deckPath, DeckFile deck)
+        public HostForm(string deckPath, PowerPoint.Application app)
         {
-            _deck = deck;
+            App = app;
             Text = System.IO.Path.GetFileName(deckPath) + " - PowerPoint";
             ClientSize = new Size(1200, 860);
             StartPosition = FormStartPosition.Manual;
@@ -52,10 +50,8 @@ namespace ObdeTor.Host
         {
             base.OnLoad(e);
             Win32.StubSetHostWindow(Handle);
-            App = new PowerPoint.Application();
             App.HWND = Handle.ToInt32();
             App.Visible = MsoTriState.msoTrue;
-            Deck.Build(App, _deck);
 
             // As PowerPoint loads a COM add-in: OnConnection, the ribbon, then OnStartupComplete (OnShown).
             Connect = new Connect();
@@ -166,7 +162,7 @@ namespace ObdeTor.Host
         }
 
         /// <summary>Clicks a ribbon button by id; false when there is no such button.</summary>
-        public bool Click(string id)
+        public bool ClickButton(string id)
         {
             if (!_buttons.TryGetValue(id, out Action click)) return false;
             try { click(); } finally { Redraw(); }
@@ -188,7 +184,6 @@ namespace ObdeTor.Host
         {
             const int WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105;
             if (m.Msg != WM_KEYDOWN && m.Msg != WM_KEYUP && m.Msg != WM_SYSKEYDOWN && m.Msg != WM_SYSKEYUP) return false;
-            Console.Error.WriteLine("KEY msg=" + m.Msg.ToString("x") + " w=" + m.WParam + " l=" + m.LParam.ToString("x") + " ctl=" + Control.FromHandle(m.HWnd));
             Control c = Control.FromHandle(m.HWnd);
             if (c == null || c.FindForm() != this) return false;
             int vk = (int)((long)m.WParam & 0xFF);

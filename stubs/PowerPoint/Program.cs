@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -34,14 +33,15 @@ namespace ObdeTor.Host
                 Console.Error.WriteLine("usage: PowerPoint.exe <deck.json>");
                 return 2;
             }
-            DeckFile deck;
-            try { deck = Deck.Read(args[0]); }
+            // The stand-in PowerPoint over the deck, built through the object model; the window comes next.
+            var app = new PowerPoint.Application();
+            try { Deck.Build(app, Deck.Read(args[0])); }
             catch (Exception e)
             {
                 Console.Error.WriteLine("PowerPoint: cannot open " + args[0] + ": " + e.Message);
                 return 1;
             }
-            _form = new HostForm(args[0], deck);
+            _form = new HostForm(args[0], app);
             _form.Started += delegate { new Thread(ReadCommands) { IsBackground = true, Name = "controller" }.Start(); };
             Application.Run(_form);
             return 0;
@@ -83,7 +83,7 @@ namespace ObdeTor.Host
                     case "select": return Select(words);
                     case "click":
                         if (words.Count != 1) return "error: click <ribbon button id>";
-                        return _form.Click(words[0]) ? "ok" : "error: no ribbon button " + words[0];
+                        return _form.ClickButton(words[0]) ? "ok" : "error: no ribbon button " + words[0];
                     case "key":
                         if (words.Count != 1) return "error: key <chord such as Ctrl+Alt+Left>";
                         return _form.Chord(words[0]) ? "ok true" : "ok false";
@@ -92,7 +92,6 @@ namespace ObdeTor.Host
                         bool done = ((IAutomation)_form.AddIn.Object).Run(words[0]);
                         return done ? "ok true" : "ok false";
                     case "show": return Show();
-                    case "TEMPHOOK": return "ok " + ((IAutomation)_form.AddIn.Object).SetKeyboardHook(true);
                     case "save":
                         if (rest.Length == 0) return "error: save <file>";
                         Deck.Write(Deck.From(_form.App), words.Count == 1 ? words[0] : rest);
