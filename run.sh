@@ -24,8 +24,9 @@ case "${1:-test}" in
     build || exit 1
     runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
     home=$(mktemp -d)   # the per-user registry, log and temp files of the run start empty
+    mkdir -p "$home/tmp"
     out=$(mktemp)
-    HOME="$home" XDG_CONFIG_HOME="$home/.config" display mono "$runner" \
+    HOME="$home" XDG_CONFIG_HOME="$home/.config" TMPDIR="$home/tmp" display mono "$runner" \
       tests/ObdeTor.Addin.Tests/bin/Debug/net48/ObdeTor.Addin.Tests.dll -noshadow -parallel none -nologo -xml "$out" "${@:2}" 2>&1
     code=$?
     total=$(grep -o 'total="[0-9]*"' "$out" | head -1 | tr -dc 0-9)
