@@ -116,7 +116,7 @@ namespace ObdeTor.Addin.Tests
             string d = NextDialog(r);
             if (d != null)
             {
-                while (NextDialog(r) != null) Answer(Ui(() => TopDialog().CancelButton != null) ? "Cancel" : "OK");
+                while (NextDialog(r) != null) Ui(() => { Form f = TopDialog(); (f.CancelButton ?? Controls(f).OfType<Button>().Last()).PerformClick(); });
                 Assert.Fail("unexpected dialog: " + d);
             }
             return (bool)_form.EndInvoke(r);
@@ -211,6 +211,17 @@ namespace ObdeTor.Addin.Tests
         public void Dispose()
         {
             try { Ui(() => { Array custom = new object[0]; _connect.OnBeginShutdown(ref custom); }); } catch { }
+        }
+
+        /// <summary>Fires the due stand-in timers as work that may open dialogs (read them with NextDialog).</summary>
+        public IAsyncResult BeginPump() { return Begin(() => StubPumpTimers() >= 0); }
+
+        /// <summary>Stops the add-in and starts it again on a fresh deck, as PowerPoint does at exit and start.</summary>
+        public void Restart()
+        {
+            Ui(() => { Array custom = new object[0]; _connect.OnBeginShutdown(ref custom); });
+            NewDeck();
+            Ui(() => { Array custom = new object[0]; _connect.OnStartupComplete(ref custom); });
         }
     }
 }
