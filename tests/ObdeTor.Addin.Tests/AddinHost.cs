@@ -55,6 +55,7 @@ namespace ObdeTor.Addin.Tests
             Ui(() => StubSetHostWindow(_form.Handle));
             NewDeck();
             Ui(() => { Array custom = new object[0]; _connect.OnStartupComplete(ref custom); });
+            Automation.AskPaused = true;   // the share question only where a test asks for it
         }
 
         /// <summary>A fresh stand-in PowerPoint handed to the add-in through OnConnection.</summary>
@@ -222,7 +223,7 @@ namespace ObdeTor.Addin.Tests
         }
 
         /// <summary>Pumps the due timers once, returning at once so that a dialog a timer opens can be answered.</summary>
-        public IAsyncResult PumpBegin()
+        public IAsyncResult BeginPump()
         {
             return Begin(() => StubPumpTimers() >= 0);
         }
@@ -230,17 +231,6 @@ namespace ObdeTor.Addin.Tests
         public void Dispose()
         {
             try { Ui(() => { Array custom = new object[0]; _connect.OnBeginShutdown(ref custom); }); } catch { }
-        }
-
-        /// <summary>Fires the due stand-in timers as work that may open dialogs (read them with NextDialog).</summary>
-        public IAsyncResult BeginPump() { return Begin(() => StubPumpTimers() >= 0); }
-
-        /// <summary>Stops the add-in and starts it again on a fresh deck, as PowerPoint does at exit and start.</summary>
-        public void Restart()
-        {
-            Ui(() => { Array custom = new object[0]; _connect.OnBeginShutdown(ref custom); });
-            NewDeck();
-            Ui(() => { Array custom = new object[0]; _connect.OnStartupComplete(ref custom); });
         }
     }
 }

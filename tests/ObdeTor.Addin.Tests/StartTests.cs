@@ -123,7 +123,7 @@ namespace ObdeTor.Addin.Tests
             DateTime end = DateTime.UtcNow.AddMilliseconds(forMs);
             while (DateTime.UtcNow < end)
             {
-                var r = _host.PumpBegin();
+                var r = _host.BeginPump();
                 for (string d = _host.NextDialog(r); d != null; d = _host.NextDialog(r))
                 {
                     seen.Add(d);
