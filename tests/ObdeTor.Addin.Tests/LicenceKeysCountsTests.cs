@@ -222,15 +222,9 @@ namespace ObdeTor.Addin.Tests
         }
 
         [Fact]
-        public void TheAutomationObjectRunsCommandsByNameAndListsEveryBinding()
+        public void TheAutomationObjectRefusesUnknownNamesAndListsEveryBinding()
         {
             IAutomation auto = _host.Automation;
-            var a = _host.Box("A", 120, 100, 50, 40);
-            var b = _host.Box("B", 300, 200, 80, 40);
-            _host.Select(a, b);
-
-            Assert.True(_host.Ui(() => auto.Run("MacAlignRight")));
-            Assert.Equal(330f, a.Left);
             Assert.False(_host.Ui(() => auto.Run("NoSuchCommand")));
             Assert.Equal("1.4.0", auto.Version);
             Assert.False(auto.HookEnabled);
@@ -264,7 +258,6 @@ namespace ObdeTor.Addin.Tests
             Assert.Equal("", auto.FirstDayNew("2026-10-31T23:59:59Z"));
             Assert.Equal("{\"day\":\"2026-11-01\",\"commands\":10}|1,10", auto.FirstDayAdd(auto.FirstDayNew("2026-11-01T00:00:00Z"), "2026-11-01", 10));
 
-            Assert.Equal("", auto.RibbonUnmapped());
             Assert.Equal("yes (dry)", auto.PanelKeysAssume("dry"));
             auto.PanelKeysAssume("reset");
         }

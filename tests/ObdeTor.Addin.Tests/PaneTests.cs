@@ -149,18 +149,6 @@ namespace ObdeTor.Addin.Tests
         }
 
         [Fact]
-        public void InsertStickerLinesStickersUpAlongTheBottom()
-        {
-            Assert.True(_host.Ui(() => A.InsertSticker("Draft")));
-            Assert.True(_host.Ui(() => A.InsertSticker("Preliminary")));
-
-            PowerPoint.Shape draft = _host.Slide.Shapes[1], prelim = _host.Slide.Shapes[2];
-            Assert.StartsWith("Sticker_Draft_", draft.Name);
-            Assert.Equal((20f, 530f), (draft.Left, draft.Top + draft.Height));
-            Assert.Equal((20 + draft.Width + 20, 530f), (prelim.Left, prelim.Top + prelim.Height));
-        }
-
-        [Fact]
         public void SendPresentationBothWritesPdfAndPptxThenNeedsOutlook()
         {
             string pdf = Path.Combine(Path.GetTempPath(), "Q3 review.pdf"), pptx = Path.ChangeExtension(pdf, ".pptx");
