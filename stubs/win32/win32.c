@@ -16,7 +16,7 @@
  *  - focus/active/root window is the host's window (StubSetHostWindow), class "PPTFrameClass";
  *  - key state comes from the host (StubSetKeyDown, and StubKey for the key itself);
  *  - one keyboard layout, en-US (0x04090409), on which Ctrl+Alt chords type nothing;
- *  - keybd_event injects nothing (it is only counted).
+ * *  - keybd_event injects nothing.
  * The host's own entry points are the Stub* functions at the end.
  */
 #define _GNU_SOURCE
@@ -181,7 +181,6 @@ EXPORT LRESULT CallNextHookEx(HHOOK hhk, int nCode, WPARAM wParam, LPARAM lParam
 /* ---- windows and keys ---- */
 static HWND volatile host_hwnd;
 static volatile uint8_t key_down[256];
-static volatile int keybd_events;
 
 EXPORT HWND GetFocus(void) { return host_hwnd; }
 EXPORT HWND GetActiveWindow(void) { return host_hwnd; }
@@ -205,7 +204,7 @@ EXPORT int GetClassNameW(HWND h, WCHAR *b, int m) { return class_name(h, b, m); 
 
 EXPORT BOOL SetForegroundWindow(HWND hWnd) { (void)hWnd; return 1; }
 EXPORT void keybd_event(uint8_t vk, uint8_t scan, DWORD flags, UINT_PTR extra)
-{ (void)vk; (void)scan; (void)flags; (void)extra; __sync_fetch_and_add(&keybd_events, 1); }
+{ (void)vk; (void)scan; (void)flags; (void)extra; }
 
 static int is_down(int vk) { return vk >= 0 && vk < 256 && key_down[vk]; }
 EXPORT int16_t GetAsyncKeyState(int vk)
@@ -288,25 +287,6 @@ EXPORT int StubKey(int vk, int up, int repeat)
     return call_chain(0, 0 /* HC_ACTION */, (WPARAM)vk, (LPARAM)(uintptr_t)l) != 0;
 }
 
-/* How many WH_KEYBOARD hooks are installed (any thread); the thread of the newest, 0 if none. */
-EXPORT int StubHookInstalled(void)
-{
-    int n = 0;
-    LOCK();
-    for (int i = 0; i < MAX_HOOKS; i++) n += hooks[i].live && hooks[i].type == WH_KEYBOARD;
-    UNLOCK();
-    return n;
-}
-EXPORT DWORD StubHookThread(void)
-{
-    DWORD t = 0; uint64_t seq = 0;
-    LOCK();
-    for (int i = 0; i < MAX_HOOKS; i++)
-        if (hooks[i].live && hooks[i].type == WH_KEYBOARD && hooks[i].seq > seq) { seq = hooks[i].seq; t = hooks[i].thread; }
-    UNLOCK();
-    return t;
-}
-
 /* Fire the calling thread's due timers once each, as its message loop would WM_TIMER.
  * Callbacks may set and kill timers: each due one is checked again just before it fires. */
 EXPORT int StubPumpTimers(void)
@@ -329,33 +309,5 @@ EXPORT int StubPumpTimers(void)
     }
     return fired;
 }
-
-/* Milliseconds until the calling thread's next timer is due (0 = now), -1 when it has none. */
-EXPORT int StubNextTimerDueMs(void)
-{
-    DWORD me = tid();
-    int64_t now = now_ms(), best = -1;
-    LOCK();
-    for (int i = 0; i < MAX_TIMERS; i++)
-        if (timers[i].live && timers[i].owner == me) {
-            int64_t d = timers[i].due > now ? timers[i].due - now : 0;
-            if (best < 0 || d < best) best = d;
-        }
-    UNLOCK();
-    return (int)best;
-}
-
-/* Live timers of all threads (a timer set on a thread that never pumps never fires). */
-EXPORT int StubTimerCount(void)
-{
-    int n = 0;
-    LOCK();
-    for (int i = 0; i < MAX_TIMERS; i++) n += timers[i].live;
-    UNLOCK();
-    return n;
-}
-
-/* How many keybd_event calls were made (they inject nothing). */
-EXPORT int StubKeybdEventCount(void) { return keybd_events; }
 
 #endif
