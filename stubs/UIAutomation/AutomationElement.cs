@@ -61,11 +61,8 @@ namespace System.Windows.Automation
 
             public string Name => (string)_el.GetPropertyValue(NameProperty);
             public ControlType ControlType => (ControlType)_el.GetPropertyValue(ControlTypeProperty);
-            public string LocalizedControlType => ControlType.LocalizedControlType;
             public string AutomationId => (string)_el.GetPropertyValue(AutomationIdProperty);
-            public string ClassName => (string)_el.GetPropertyValue(ClassNameProperty);
             public int ProcessId => (int)_el.GetPropertyValue(ProcessIdProperty);
-            public int NativeWindowHandle => (int)_el.GetPropertyValue(NativeWindowHandleProperty);
         }
 
         /// <summary>Throws when the element's UI is gone (the host's window closed or changed).</summary>
@@ -152,17 +149,13 @@ namespace System.Windows.Automation
     }
 
     /// <summary>The elements a FindAll found.</summary>
-    public class AutomationElementCollection : ICollection
+    public class AutomationElementCollection : IEnumerable
     {
         readonly AutomationElement[] _items;
         internal AutomationElementCollection(List<AutomationElement> items) { _items = items.ToArray(); }
 
         public AutomationElement this[int index] => _items[index];
         public int Count => _items.Length;
-        public object SyncRoot => this;
-        public bool IsSynchronized => false;
-        public void CopyTo(Array array, int index) => _items.CopyTo(array, index);
-        public void CopyTo(AutomationElement[] array, int index) => _items.CopyTo(array, index);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

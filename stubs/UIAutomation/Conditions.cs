@@ -37,8 +37,6 @@ namespace System.Windows.Automation
 
         public AndCondition(params Condition[] conditions) { _conditions = Check(conditions); }
 
-        public Condition[] GetConditions() => (Condition[])_conditions.Clone();
-
         internal override bool Matches(AutomationElement element)
         {
             foreach (var c in _conditions) if (!c.Matches(element)) return false;
@@ -51,22 +49,6 @@ namespace System.Windows.Automation
             if (conditions.Length < 2) throw new ArgumentException("Must have at least two conditions.", nameof(conditions));
             foreach (var c in conditions) if (c == null) throw new ArgumentException("A condition is null.", nameof(conditions));
             return (Condition[])conditions.Clone();
-        }
-    }
-
-    /// <summary>Matches when any of its conditions matches.</summary>
-    public class OrCondition : Condition
-    {
-        readonly Condition[] _conditions;
-
-        public OrCondition(params Condition[] conditions) { _conditions = AndCondition.Check(conditions); }
-
-        public Condition[] GetConditions() => (Condition[])_conditions.Clone();
-
-        internal override bool Matches(AutomationElement element)
-        {
-            foreach (var c in _conditions) if (c.Matches(element)) return true;
-            return false;
         }
     }
 }

@@ -37,16 +37,14 @@ namespace System.Windows.Automation
     /// <summary>The kind of an element; each kind is one instance, so it compares by reference.</summary>
     public sealed class ControlType : AutomationIdentifier
     {
-        ControlType(int id, string name, string localized) : base(id, "ControlType." + name) { LocalizedControlType = localized; }
+        ControlType(int id, string name) : base(id, "ControlType." + name) { }
 
-        public string LocalizedControlType { get; }
-
-        public static readonly ControlType Button = new ControlType(50000, "Button", "button");
-        public static readonly ControlType MenuItem = new ControlType(50011, "MenuItem", "menu item");
-        public static readonly ControlType TabItem = new ControlType(50019, "TabItem", "tab item");
-        public static readonly ControlType Group = new ControlType(50026, "Group", "group");
-        public static readonly ControlType Window = new ControlType(50032, "Window", "window");
-        public static readonly ControlType Pane = new ControlType(50033, "Pane", "pane");
+        public static readonly ControlType Button = new ControlType(50000, "Button");
+        public static readonly ControlType MenuItem = new ControlType(50011, "MenuItem");
+        public static readonly ControlType TabItem = new ControlType(50019, "TabItem");
+        public static readonly ControlType Group = new ControlType(50026, "Group");
+        public static readonly ControlType Window = new ControlType(50032, "Window");
+        public static readonly ControlType Pane = new ControlType(50033, "Pane");
     }
 
     /// <summary>Which part of the tree a find looks at, relative to the element it starts from.</summary>
