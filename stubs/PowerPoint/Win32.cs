@@ -9,8 +9,6 @@ namespace ObdeTor.Host
     {
         /// <summary>The window GetFocus/GetActiveWindow/GetAncestor answer with, class PPTFrameClass.</summary>
         [DllImport("user32.dll")] public static extern void StubSetHostWindow(IntPtr hwnd);
-        /// <summary>A key held (1) or let go (0), as GetAsyncKeyState reports it.</summary>
-        [DllImport("user32.dll")] public static extern void StubSetKeyDown(int vk, int down);
         /// <summary>A key pressed (up 0) or released (up 1) in the host's window, through the keyboard hooks; non-zero = swallowed.</summary>
         [DllImport("user32.dll")] public static extern int StubKey(int vk, int up, int repeat);
         /// <summary>Fires this thread's due timers, as its message loop would WM_TIMER; how many fired.</summary>

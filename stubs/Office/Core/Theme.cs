@@ -43,7 +43,7 @@ namespace Microsoft.Office.Core
         {
         }
 
-        public int RGB { get; set; }
+        public int RGB { get; internal set; }
     }
 
     public class ThemeFontScheme
@@ -79,6 +79,6 @@ namespace Microsoft.Office.Core
         {
         }
 
-        public string Name { get; set; }
+        public string Name { get; internal set; }
     }
 }

@@ -1,11 +1,9 @@
 // Stand-in for PowerPoint's object model: the application, its presentations and document windows,
 // a window's view and selection, add-ins and the (empty) slide shows.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.PowerPoint
@@ -69,7 +67,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    public class Presentations : IEnumerable<Presentation>
+    public class Presentations
     {
         private readonly Application _app;
 
@@ -80,22 +78,6 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public int Count { get { return _app.PresentationList.Count; } }
 
-        public Presentation this[object Index]
-        {
-            get
-            {
-                if (Index is string name)
-                {
-                    Presentation p = _app.PresentationList.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
-                    if (p == null) throw Errors.OutOfRange();
-                    return p;
-                }
-                int i = Convert.ToInt32(Index);
-                if (i < 1 || i > Count) throw Errors.OutOfRange();
-                return _app.PresentationList[i - 1];
-            }
-        }
-
         /// <summary>A new empty presentation (no slides, 960×540), in a new active window unless WithWindow is msoFalse.</summary>
         public Presentation Add(MsoTriState WithWindow = MsoTriState.msoTrue)
         {
@@ -104,19 +86,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             if (WithWindow != MsoTriState.msoFalse) new DocumentWindow(p).Activate();
             return p;
         }
-
-        public IEnumerator<Presentation> GetEnumerator()
-        {
-            return ((IEnumerable<Presentation>)_app.PresentationList.ToArray()).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
-    public class DocumentWindows : IEnumerable<DocumentWindow>
+    public class DocumentWindows
     {
         private readonly Application _app;
 
@@ -126,25 +98,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
 
         public int Count { get { return _app.WindowList.Count; } }
-
-        public DocumentWindow this[int Index]
-        {
-            get
-            {
-                if (Index < 1 || Index > Count) throw Errors.OutOfRange();
-                return _app.WindowList[Index - 1];
-            }
-        }
-
-        public IEnumerator<DocumentWindow> GetEnumerator()
-        {
-            return ((IEnumerable<DocumentWindow>)_app.WindowList.ToArray()).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class DocumentWindow
@@ -166,16 +119,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Selection Selection { get; }
         public View View { get; }
         public Panes Panes { get { return new Panes(this); } }
-
-        /// <summary>The presentation's name, with ":n" when it is open in several windows.</summary>
-        public string Caption
-        {
-            get
-            {
-                List<DocumentWindow> mine = Presentation.App.WindowList.Where(w => w.Presentation == Presentation).ToList();
-                return mine.Count > 1 ? Presentation.Name + ":" + (mine.IndexOf(this) + 1) : Presentation.Name;
-            }
-        }
 
         public PpViewType ViewType
         {
@@ -201,7 +144,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             return w;
         }
 
-        public void Activate()
+        internal void Activate()
         {
             Presentation.App.ActiveWindowOrNull = this;
         }
@@ -262,7 +205,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
 
         /// <summary>Normal view: 1 thumbnails, 2 slide, 3 notes; other views have one pane.</summary>
-        public int Count { get { return _win.ViewType == PpViewType.ppViewNormal ? 3 : 1; } }
+        internal int Count { get { return _win.ViewType == PpViewType.ppViewNormal ? 3 : 1; } }
 
         public Pane this[int Index]
         {
@@ -442,7 +385,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public int Count { get { return 0; } }
     }
 
-    public class AddIns : IEnumerable<AddIn>
+    public class AddIns
     {
         private readonly List<AddIn> _items = new List<AddIn>();
 
@@ -479,16 +422,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             _items.Add(a);
             return a;
         }
-
-        public IEnumerator<AddIn> GetEnumerator()
-        {
-            return ((IEnumerable<AddIn>)_items.ToArray()).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class AddIn
@@ -500,7 +433,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         /// <summary>The file name, e.g. "ObdeTor.ppam".</summary>
         public string Name { get { return Path.GetFileName(FullName); } }
-        public string FullName { get; }
+        internal string FullName { get; }
         public MsoTriState Loaded { get; set; } = MsoTriState.msoFalse;
     }
 
@@ -511,13 +444,9 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
         }
 
-        public string Presentation { get; internal set; }
         /// <summary>1-based indices of the slides printed, in order.</summary>
         public List<int> Slides { get; internal set; }
         public PpPrintOutputType OutputType { get; internal set; }
         public PpPrintColorType PrintColorType { get; internal set; }
-        public int Copies { get; internal set; }
-        public MsoTriState Collate { get; internal set; }
-        public string PrintToFile { get; internal set; }
     }
 }

@@ -21,7 +21,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             App = app;
             Name = name;
-            FullName = name;
             Slides = new Slides(this);
             PageSetup = new PageSetup();
             SlideMaster = new Master(this);
@@ -39,9 +38,6 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         /// <summary>The file name once saved ("Deck.pptx"), else "Presentation1" and so on.</summary>
         public string Name { get; internal set; }
-
-        /// <summary>The full path once saved (real API).</summary>
-        public string FullName { get; internal set; }
 
         public Slides Slides { get; }
         public Master SlideMaster { get; }
@@ -65,7 +61,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             string full = Save(FileName, FileFormat);
             if (FileFormat == PpSaveAsFileType.ppSaveAsPDF) return;
             Name = Path.GetFileName(full);
-            FullName = full;
         }
 
         /// <summary>Writes a copy; the open presentation keeps its name.</summary>
@@ -123,13 +118,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             else slides = Pick(PrintOptions.RangeType, PrintOptions.RangeList);
             App.PrintJobs.Add(new PrintJob
             {
-                Presentation = Name,
                 Slides = slides.Select(s => s.SlideIndex).ToList(),
                 OutputType = PrintOptions.OutputType,
-                PrintColorType = PrintOptions.PrintColorType,
-                Copies = Copies > 0 ? Copies : PrintOptions.NumberOfCopies,
-                Collate = Collate,
-                PrintToFile = PrintToFile ?? ""
+                PrintColorType = PrintOptions.PrintColorType
             });
             if (!string.IsNullOrEmpty(PrintToFile)) DeckFiles.WritePdf(this, slides, System.IO.Path.GetFullPath(PrintToFile));
         }
@@ -286,8 +277,8 @@ namespace Microsoft.Office.Interop.PowerPoint
             get { return ParentSlide != null ? ParentSlide.SlideIndex : Pres.SlideList.IndexOf(this) + 1; }
         }
 
-        /// <summary>The slide's id in its presentation (real API).</summary>
-        public int SlideID { get; }
+        /// <summary>The slide's id in its presentation.</summary>
+        internal int SlideID { get; }
 
         public Shapes Shapes { get; }
         public Comments Comments { get { return new Comments(this); } }
@@ -296,7 +287,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public MsoTriState HasNotesPage { get { return MsoTriState.msoTrue; } }
         public SlideShowTransition SlideShowTransition { get { return new SlideShowTransition(this); } }
 
-        /// <summary>Footer, date and slide number placeholders (real API).</summary>
+        /// <summary>Footer and slide number placeholders (real API).</summary>
         public HeadersFooters HeadersFooters { get { return new HeadersFooters(this); } }
 
         public SlideRange NotesPage
@@ -326,12 +317,6 @@ namespace Microsoft.Office.Interop.PowerPoint
                 w.Selection.DropSlide(this);
                 w.SlidesChanged();
             }
-        }
-
-        /// <summary>Selects the slide (real API): it is shown and selected as a slide.</summary>
-        public void Select()
-        {
-            new SlideRange(new List<Slide> { this }).Select();
         }
     }
 
@@ -404,7 +389,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    public class Comments : IEnumerable<Comment>
+    public class Comments
     {
         private readonly Slide _slide;
 
@@ -430,16 +415,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             _slide.CommentList.Add(c);
             return c;
         }
-
-        public IEnumerator<Comment> GetEnumerator()
-        {
-            return ((IEnumerable<Comment>)_slide.CommentList.ToArray()).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class Comment
@@ -456,11 +431,11 @@ namespace Microsoft.Office.Interop.PowerPoint
             Text = text ?? "";
         }
 
-        public float Left { get; }
-        public float Top { get; }
-        public string Author { get; }
-        public string AuthorInitials { get; }
-        public string Text { get; }
+        internal float Left { get; }
+        internal float Top { get; }
+        internal string Author { get; }
+        internal string AuthorInitials { get; }
+        internal string Text { get; }
 
         public void Delete()
         {
@@ -478,11 +453,10 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
 
         public HeaderFooter Footer { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderFooter); } }
-        public HeaderFooter DateAndTime { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderDate); } }
         public HeaderFooter SlideNumber { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderSlideNumber); } }
     }
 
-    /// <summary>A footer, date or slide number: Visible puts the layout's placeholder on the slide (or takes it off).</summary>
+    /// <summary>A footer or slide number: Visible puts the layout's placeholder on the slide (or takes it off).</summary>
     public class HeaderFooter
     {
         private readonly Slide _slide;
@@ -513,16 +487,6 @@ namespace Microsoft.Office.Interop.PowerPoint
                 if (p != null) return;
                 Shape l = _slide.Layout.ShapeList.Items.First(s => s.PlaceholderKind == _type);
                 _slide.ShapeList.Items.Add(Master.MakePlaceholder(_slide.ShapeList, _type, l.Left, l.Top, l.Width, l.Height));
-            }
-        }
-
-        public string Text
-        {
-            get { Shape p = Placeholder(); return p == null ? "" : p.Frame.Body.Text; }
-            set
-            {
-                Visible = MsoTriState.msoTrue;
-                Placeholder().TextFrame.TextRange.Text = value;
             }
         }
     }
@@ -766,33 +730,19 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PpPrintColorType PrintColorType { get; set; } = PpPrintColorType.ppPrintColor;
         public PpPrintOutputType OutputType { get; set; } = PpPrintOutputType.ppPrintOutputSlides;
 
-        /// <summary>Which slides PrintOut prints (real API).</summary>
-        public PpPrintRangeType RangeType { get; set; } = PpPrintRangeType.ppPrintAll;
-
-        /// <summary>Copies PrintOut makes when it is not told (real API).</summary>
-        public int NumberOfCopies { get; set; } = 1;
+        /// <summary>Which slides PrintOut prints.</summary>
+        internal PpPrintRangeType RangeType { get; set; } = PpPrintRangeType.ppPrintAll;
 
         public PrintRanges Ranges { get; }
     }
 
-    public class PrintRanges : IEnumerable<PrintRange>
+    public class PrintRanges
     {
         private readonly PrintOptions _options;
 
         internal PrintRanges(PrintOptions options)
         {
             _options = options;
-        }
-
-        public int Count { get { return _options.RangeList.Count; } }
-
-        public PrintRange this[int Index]
-        {
-            get
-            {
-                if (Index < 1 || Index > Count) throw Errors.OutOfRange();
-                return _options.RangeList[Index - 1];
-            }
         }
 
         public PrintRange Add(int Start, int End)
@@ -807,16 +757,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             _options.RangeList.Clear();
         }
-
-        public IEnumerator<PrintRange> GetEnumerator()
-        {
-            return ((IEnumerable<PrintRange>)_options.RangeList.ToArray()).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
     }
 
     public class PrintRange
@@ -827,7 +767,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             End = end;
         }
 
-        public int Start { get; }
-        public int End { get; }
+        internal int Start { get; }
+        internal int End { get; }
     }
 }

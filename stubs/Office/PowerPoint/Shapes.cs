@@ -526,11 +526,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public LineFormat Line { get { return _line; } }
         public ShadowFormat Shadow { get { return _shadow; } }
 
-        public MsoTriState Visible
-        {
-            get { return _visible; }
-            set { _visible = value == MsoTriState.msoFalse ? MsoTriState.msoFalse : MsoTriState.msoTrue; }
-        }
+        public MsoTriState Visible { get { return _visible; } }
 
         public MsoTriState LockAspectRatio
         {

@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.PowerPoint
 {
@@ -53,11 +52,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             return _cells[Row, Column];
         }
 
-        public PpDirection TableDirection
-        {
-            get { return _direction; }
-            set { _direction = value == PpDirection.ppDirectionRightToLeft ? value : PpDirection.ppDirectionLeftToRight; }
-        }
+        public PpDirection TableDirection { get { return _direction; } }
 
         /// <summary>Records the table style; the stand-in draws no style.</summary>
         public void ApplyStyle(string StyleID = "", bool SaveFormatting = false)
@@ -187,40 +182,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
         }
 
-        /// <summary>Selects this cell (its text), as clicking into it and selecting the cell does.</summary>
-        public void Select()
-        {
-            TextBody body = Shape.Frame.Body;
-            Shape.WindowFor(Table.Frame).Selection.SetCells(Table, new List<int[]> { new[] { R, C } }, new TextRange(body, 0, body.Length, 1));
-        }
-
-        /// <summary>Merges the block between this cell and MergeTo into one cell (real API); the texts
-        /// of the other cells are appended as paragraphs.</summary>
-        public void Merge(Cell MergeTo)
-        {
-            int r0 = Math.Min(Anchor.R, MergeTo.Anchor.R), c0 = Math.Min(Anchor.C, MergeTo.Anchor.C);
-            int r1 = Math.Max(R, MergeTo.R), c1 = Math.Max(C, MergeTo.C);
-            Cell a = Table.Raw(r0, c0);
-            TextBody body = a.OwnShape.Frame.Body;
-            for (int r = r0; r <= r1; r++)
-                for (int c = c0; c <= c1; c++)
-                {
-                    Cell x = Table.Raw(r, c);
-                    if (x != a && x.AnchorR == r && x.AnchorC == c && x.OwnShape.Frame.Body.Length > 0)
-                    {
-                        string t = x.OwnShape.Frame.Body.Text;
-                        body.Replace(body.Length, 0, body.Length > 0 ? "\r" + t : t);
-                        x.OwnShape.Frame.Body.Replace(0, x.OwnShape.Frame.Body.Length, "");
-                    }
-                    x.AnchorR = r0;
-                    x.AnchorC = c0;
-                }
-            a.SpanR = r1 - r0 + 1;
-            a.SpanC = c1 - c0 + 1;
-        }
     }
 
-    public class Rows : IEnumerable<Row>
+    public class Rows
     {
         private readonly Table _table;
 
@@ -238,16 +202,6 @@ namespace Microsoft.Office.Interop.PowerPoint
                 if (Index < 1 || Index > Count) throw Errors.OutOfRange();
                 return new Row(_table, Index);
             }
-        }
-
-        public IEnumerator<Row> GetEnumerator()
-        {
-            for (int i = 1; i <= Count; i++) yield return new Row(_table, i);
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -443,11 +443,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>How many paragraphs/runs/characters this range was made of (1 for a plain range).</summary>
         public int Count { get { return _count; } }
 
-        /// <summary>1-based position of the range in its text (real API).</summary>
-        public int Start { get { return S + 1; } }
-
-        public int Length { get { return L; } }
-
         public Font Font { get { return new Font(this); } }
 
         public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(this); } }
