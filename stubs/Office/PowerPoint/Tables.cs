@@ -94,10 +94,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             for (int c = 1; c <= ColCount; c++)
             {
                 Cell cell = _cells[r, c];
-                if (cell.AnchorR != r || cell.AnchorC != c || cell.SpanR != 1) continue;
-                float w = 0f;
-                for (int k = c; k < c + cell.SpanC; k++) w += ColW[k - 1];
-                h = Math.Max(h, cell.OwnShape.Frame.NeededHeight(w));
+                h = Math.Max(h, cell.OwnShape.Frame.NeededHeight(ColW[c - 1]));
             }
             return h;
         }
@@ -138,7 +135,6 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         internal readonly Table Table;
         internal readonly int R, C;
-        internal int AnchorR, AnchorC, SpanR = 1, SpanC = 1;
         internal Shape OwnShape;
 
         internal Cell(Table table, int r, int c)
@@ -146,30 +142,20 @@ namespace Microsoft.Office.Interop.PowerPoint
             Table = table;
             R = r;
             C = c;
-            AnchorR = r;
-            AnchorC = c;
             OwnShape = Shape.CreateCell(table.Frame.Host, this);
         }
 
         internal void CopyFrom(Cell o)
         {
-            AnchorR = o.AnchorR;
-            AnchorC = o.AnchorC;
-            SpanR = o.SpanR;
-            SpanC = o.SpanC;
             OwnShape = o.OwnShape.CloneCellFor(this);
         }
 
-        internal Cell Anchor { get { return Table.Raw(AnchorR, AnchorC); } }
-
         internal float[] Box()
         {
-            Cell a = Anchor;
-            return Table.Box(a.R, a.C, a.SpanR, a.SpanC);
+            return Table.Box(R, C, 1, 1);
         }
 
-        /// <summary>The cell's shape; every cell of a merged block gives the block's shape.</summary>
-        public Shape Shape { get { return Anchor.OwnShape; } }
+        public Shape Shape { get { return OwnShape; } }
 
         /// <summary>True when the table is selected as a shape, or this cell is among the selected cells.</summary>
         public bool Selected
