@@ -31,18 +31,24 @@ namespace ObdeTor.Host
     public sealed class SlideData
     {
         [DataMember(Name = "shapes", Order = 1)] public List<ShapeData> Shapes = new List<ShapeData>();
+        /// <summary>The speaker notes.</summary>
+        [DataMember(Name = "notes", Order = 2, EmitDefaultValue = false)] public string Notes;
+        [DataMember(Name = "comments", Order = 3, EmitDefaultValue = false)] public List<string> Comments;
+        [DataMember(Name = "hidden", Order = 4, EmitDefaultValue = false)] public bool Hidden;
     }
 
     [DataContract]
     public sealed class ShapeData
     {
-        /// <summary>textbox, table, line, group, or an auto shape: rectangle, roundedRectangle, oval, pie...</summary>
+        /// <summary>textbox, table, line, group, picture, a slide's footer, date or slideNumber placeholder,
+        /// or an auto shape: rectangle, roundedRectangle, oval, pie...</summary>
         [DataMember(Name = "kind", Order = 1)] public string Kind;
         [DataMember(Name = "name", Order = 2, EmitDefaultValue = false)] public string Name;
-        [DataMember(Name = "left", Order = 3)] public double Left;
-        [DataMember(Name = "top", Order = 4)] public double Top;
-        [DataMember(Name = "width", Order = 5)] public double Width;
-        [DataMember(Name = "height", Order = 6)] public double Height;
+        /// <summary>Left out: 0, or for a footer, date or slide number its layout's place.</summary>
+        [DataMember(Name = "left", Order = 3)] public double? Left;
+        [DataMember(Name = "top", Order = 4)] public double? Top;
+        [DataMember(Name = "width", Order = 5)] public double? Width;
+        [DataMember(Name = "height", Order = 6)] public double? Height;
         [DataMember(Name = "text", Order = 7, EmitDefaultValue = false)] public string Text;
         [DataMember(Name = "rows", Order = 8, EmitDefaultValue = false)] public int Rows;
         [DataMember(Name = "columns", Order = 9, EmitDefaultValue = false)] public int Columns;
@@ -95,7 +101,11 @@ namespace ObdeTor.Host
             for (int i = 0; i < deck.Slides.Count; i++)
             {
                 PowerPoint.Slide slide = i < pres.Slides.Count ? pres.Slides[i + 1] : pres.Slides.Add(i + 1, PowerPoint.PpSlideLayout.ppLayoutBlank);
-                foreach (ShapeData s in deck.Slides[i].Shapes ?? new List<ShapeData>()) AddShape(slide.Shapes, s);
+                SlideData sd = deck.Slides[i];
+                foreach (ShapeData s in sd.Shapes ?? new List<ShapeData>()) AddShape(slide, s);
+                if (sd.Notes != null) NotesBody(slide).TextFrame.TextRange.Text = sd.Notes;
+                foreach (string c in sd.Comments ?? new List<string>()) slide.Comments.Add(0f, 0f, "", "", c);
+                if (sd.Hidden) slide.SlideShowTransition.Hidden = MsoTriState.msoTrue;
             }
             foreach (AddinData a in deck.Addins ?? new List<AddinData>())
             {
@@ -104,12 +114,23 @@ namespace ObdeTor.Host
             }
         }
 
-        private static PowerPoint.Shape AddShape(PowerPoint.Shapes shapes, ShapeData d)
+        private static PowerPoint.Shape AddShape(PowerPoint.Slide slide, ShapeData d)
         {
+            PowerPoint.Shapes shapes = slide.Shapes;
             string kind = (d.Kind ?? "rectangle").ToLowerInvariant();
-            float left = (float)d.Left, top = (float)d.Top, width = (float)d.Width, height = (float)d.Height;
+            float left = (float)(d.Left ?? 0), top = (float)(d.Top ?? 0), width = (float)(d.Width ?? 0), height = (float)(d.Height ?? 0);
             PowerPoint.Shape s;
-            if (kind == "textbox")
+            if (FixedTypes.TryGetValue(kind, out PowerPoint.PpPlaceholderType fixedType))
+            {
+                PowerPoint.HeadersFooters parts = slide.HeadersFooters;
+                (kind == "footer" ? parts.Footer : kind == "date" ? parts.DateAndTime : parts.SlideNumber).Visible = MsoTriState.msoTrue;
+                s = Placeholder(shapes, fixedType);
+                if (d.Left.HasValue) s.Left = left;
+                if (d.Top.HasValue) s.Top = top;
+                if (d.Width.HasValue) s.Width = width;
+                if (d.Height.HasValue) s.Height = height;
+            }
+            else if (kind == "textbox")
                 s = shapes.AddTextbox(MsoTextOrientation.msoTextOrientationHorizontal, left, top, width, height);
             else if (kind == "line")
                 s = shapes.AddLine(d.FlipH ? left + width : left, d.FlipV ? top + height : top,
@@ -128,7 +149,7 @@ namespace ObdeTor.Host
             else if (kind == "group")
             {
                 var names = new List<object>();
-                foreach (ShapeData m in d.Shapes ?? new List<ShapeData>()) names.Add(AddShape(shapes, m).Name);
+                foreach (ShapeData m in d.Shapes ?? new List<ShapeData>()) names.Add(AddShape(slide, m).Name);
                 if (names.Count < 2) throw new InvalidDataException("group " + d.Name + ": a group needs two shapes or more");
                 s = shapes.Range(names.ToArray()).Group();
             }
@@ -142,6 +163,28 @@ namespace ObdeTor.Host
             return s;
         }
 
+        /// <summary>The deck kinds of the slide's fixed elements, which HeadersFooters puts on a slide.</summary>
+        private static readonly Dictionary<string, PowerPoint.PpPlaceholderType> FixedTypes = new Dictionary<string, PowerPoint.PpPlaceholderType>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "footer", PowerPoint.PpPlaceholderType.ppPlaceholderFooter },
+            { "date", PowerPoint.PpPlaceholderType.ppPlaceholderDate },
+            { "slideNumber", PowerPoint.PpPlaceholderType.ppPlaceholderSlideNumber },
+        };
+
+        /// <summary>The first placeholder of that type among the shapes, or null.</summary>
+        private static PowerPoint.Shape Placeholder(PowerPoint.Shapes shapes, PowerPoint.PpPlaceholderType type)
+        {
+            for (int i = 1; i <= shapes.Count; i++)
+                if (shapes[i].Type == MsoShapeType.msoPlaceholder && shapes[i].PlaceholderFormat.Type == type) return shapes[i];
+            return null;
+        }
+
+        /// <summary>The body placeholder of the slide's notes page, which holds the speaker notes.</summary>
+        private static PowerPoint.Shape NotesBody(PowerPoint.Slide slide)
+        {
+            return Placeholder(slide.NotesPage.Shapes, PowerPoint.PpPlaceholderType.ppPlaceholderBody);
+        }
+
         /// <summary>The presentation as it is now, in the deck format.</summary>
         public static DeckFile From(PowerPoint.Application app)
         {
@@ -150,8 +193,14 @@ namespace ObdeTor.Host
             for (int i = 1; i <= pres.Slides.Count; i++)
             {
                 var sd = new SlideData();
-                PowerPoint.Shapes shapes = pres.Slides[i].Shapes;
+                PowerPoint.Slide slide = pres.Slides[i];
+                PowerPoint.Shapes shapes = slide.Shapes;
                 for (int j = 1; j <= shapes.Count; j++) sd.Shapes.Add(Describe(shapes[j]));
+                PowerPoint.Shape notes = NotesBody(slide);
+                if (notes != null && notes.TextFrame.HasText == MsoTriState.msoTrue) sd.Notes = notes.TextFrame.TextRange.Text;
+                if (slide.Comments.Count > 0) sd.Comments = new List<string>();
+                for (int j = 1; j <= slide.Comments.Count; j++) sd.Comments.Add(slide.Comments[j].Text);
+                sd.Hidden = slide.SlideShowTransition.Hidden == MsoTriState.msoTrue;
                 deck.Slides.Add(sd);
             }
             if (app.AddIns.Count > 0) deck.Addins = new List<AddinData>();
@@ -193,9 +242,12 @@ namespace ObdeTor.Host
             return d;
         }
 
-        /// <summary>The deck kind of a shape: textbox, table, line, group, or its auto shape type.</summary>
+        /// <summary>The deck kind of a shape: textbox, table, line, group, picture, footer, date, slideNumber, or its auto shape type.</summary>
         public static string Kind(PowerPoint.Shape s)
         {
+            if (s.Type == MsoShapeType.msoPlaceholder)
+                foreach (KeyValuePair<string, PowerPoint.PpPlaceholderType> f in FixedTypes)
+                    if (s.PlaceholderFormat.Type == f.Value) return f.Key;
             switch (s.Type)
             {
                 case MsoShapeType.msoTextBox: case MsoShapeType.msoPlaceholder: return "textbox";

@@ -4,10 +4,13 @@
 //   click <button id>     click a ribbon button
 //   key <chord>           press a chord in the window, e.g. Ctrl+Alt+Left
 //   run <command>         run a command through the add-in's Automation object
+//   call <member> [<arg>...]  call a member of the add-in's Automation object (IAutomation), but SetKeyboardHook
+//   cells <table> <row> <column> [<row2> <column2>]  select a cell, or a block of cells, of a table
 //   show                  the current slide's shapes, one a line, then "ok"
+//   host                  what the stand-in did in PowerPoint's place: print jobs and built-in commands, then "ok"
 //   save <file>           write the deck in the deck format
 //   quit                  close PowerPoint
-// One reply line per command: "ok", "ok true"/"ok false", or "error: ...".
+// One reply line per command: "ok", "ok true"/"ok false", "ok <result>" or "error: ...".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -91,12 +94,17 @@ namespace ObdeTor.Host
                         if (words.Count != 1) return "error: run <command name>";
                         bool done = ((IAutomation)_form.AddIn.Object).Run(words[0]);
                         return done ? "ok true" : "ok false";
+                    case "call":
+                        if (words.Count == 0) return "error: call <member> [<arg>...]";
+                        return Call(words[0], words.GetRange(1, words.Count - 1));
+                    case "cells": return Cells(words);
                     case "show": return Show();
+                    case "host": return HostLog();
                     case "save":
                         if (rest.Length == 0) return "error: save <file>";
                         Deck.Write(Deck.From(_form.App), words.Count == 1 ? words[0] : rest);
                         return "ok";
-                    default: return "error: unknown command " + verb + " (select, click, key, run, show, save, quit)";
+                    default: return "error: unknown command " + verb + " (select, click, key, run, call, cells, show, host, save, quit)";
                 }
             }
             catch (Exception e)
@@ -121,6 +129,61 @@ namespace ObdeTor.Host
                 if (!known.Contains(n)) return "error: no shape " + n + " on slide " + slide.SlideIndex;
             slide.Shapes.Range(names.ConvertAll(n => (object)n).ToArray()).Select(MsoTriState.msoTrue);
             return "ok";
+        }
+
+        /// <summary>Calls a member of the add-in's automation object as an outside controller does, each argument
+        /// converted to its parameter's type; a property with no arguments is read.</summary>
+        private static string Call(string name, List<string> args)
+        {
+            // The licence check stays in force: this switch would turn the keyboard shortcuts on without it.
+            if (name == nameof(IAutomation.SetKeyboardHook)) return "error: " + name + " is not open to the controller (the keyboard shortcuts wait for a licence)";
+            object automation = _form.AddIn.Object, result;
+            PropertyInfo property = typeof(IAutomation).GetProperty(name);
+            if (property != null)
+            {
+                if (args.Count > 0) return "error: " + name + " is a property: call it with no arguments";
+                result = property.GetValue(automation);
+            }
+            else
+            {
+                MethodInfo method = typeof(IAutomation).GetMethod(name);
+                if (method == null || method.IsSpecialName) return "error: IAutomation has no member " + name;
+                ParameterInfo[] parameters = method.GetParameters();
+                if (parameters.Length != args.Count) return "error: " + name + " takes " + parameters.Length + " argument(s)";
+                var values = new object[args.Count];
+                for (int i = 0; i < args.Count; i++) values[i] = Convert.ChangeType(args[i], parameters[i].ParameterType, CultureInfo.InvariantCulture);
+                result = method.Invoke(automation, values);
+                if (method.ReturnType == typeof(void)) return "ok";
+            }
+            if (result is bool b) return b ? "ok true" : "ok false";
+            return "ok " + OneLine(Convert.ToString(result, CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Selects one cell, or the block from the first cell to the second, of a table on the current slide.</summary>
+        private static string Cells(List<string> words)
+        {
+            if (words.Count != 3 && words.Count != 5) return "error: cells <table> <row> <column> [<row2> <column2>]";
+            PowerPoint.Slide slide = _form.CurrentSlide;
+            PowerPoint.Shape table = null;
+            for (int i = 1; i <= slide.Shapes.Count; i++)
+                if (slide.Shapes[i].Name == words[0]) table = slide.Shapes[i];
+            if (table == null || table.HasTable != MsoTriState.msoTrue) return "error: no table " + words[0] + " on slide " + slide.SlideIndex;
+            int row = int.Parse(words[1], CultureInfo.InvariantCulture), column = int.Parse(words[2], CultureInfo.InvariantCulture);
+            table.Table.SelectCells(row, column, words.Count == 5 ? int.Parse(words[3], CultureInfo.InvariantCulture) : row,
+                                    words.Count == 5 ? int.Parse(words[4], CultureInfo.InvariantCulture) : column);
+            return "ok";
+        }
+
+        /// <summary>What the stand-in did in PowerPoint's place and does not draw, one a line: each print job
+        /// (its slides, output type and colour) and each built-in command run through ExecuteMso; then "ok".</summary>
+        private static string HostLog()
+        {
+            var sb = new StringBuilder();
+            foreach (PowerPoint.PrintJob job in _form.App.PrintJobs)
+                sb.Append("print\tslides ").Append(string.Join(",", job.Slides)).Append('\t').Append(job.OutputType)
+                  .Append('\t').Append(job.PrintColorType).Append('\n');
+            foreach (string idMso in _form.App.CommandBars.Executed) sb.Append("ExecuteMso\t").Append(idMso).Append('\n');
+            return sb.Append("ok").ToString();
         }
 
         /// <summary>The current slide's shapes, one a line: name, left, top, width, height, text, and "*" when selected, tab-separated; then "ok".</summary>
@@ -149,15 +212,17 @@ namespace ObdeTor.Host
                             .Replace("\n", "\\n").Replace("\t", "\\t");
         }
 
-        /// <summary>The words of a line; "double quotes" keep a name with spaces in one word.</summary>
+        /// <summary>The words of a line; "double quotes" keep a name with spaces in one word, and \" is a double quote in a word.</summary>
         private static List<string> Split(string line)
         {
             var words = new List<string>();
             var w = new StringBuilder();
             bool quoted = false, any = false;
-            foreach (char c in line)
+            for (int i = 0; i < line.Length; i++)
             {
-                if (c == '"') { quoted = !quoted; any = true; }
+                char c = line[i];
+                if (c == '\\' && i + 1 < line.Length && line[i + 1] == '"') { w.Append('"'); any = true; i++; }
+                else if (c == '"') { quoted = !quoted; any = true; }
                 else if (char.IsWhiteSpace(c) && !quoted) { if (any) words.Add(w.ToString()); w.Clear(); any = false; }
                 else { w.Append(c); any = true; }
             }

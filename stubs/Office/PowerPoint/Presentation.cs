@@ -287,7 +287,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public MsoTriState HasNotesPage { get { return MsoTriState.msoTrue; } }
         public SlideShowTransition SlideShowTransition { get { return new SlideShowTransition(this); } }
 
-        /// <summary>Footer and slide number placeholders (real API).</summary>
+        /// <summary>Footer, date and slide number placeholders (real API).</summary>
         public HeadersFooters HeadersFooters { get { return new HeadersFooters(this); } }
 
         public SlideRange NotesPage
@@ -435,7 +435,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal float Top { get; }
         internal string Author { get; }
         internal string AuthorInitials { get; }
-        internal string Text { get; }
+        public string Text { get; }
 
         public void Delete()
         {
@@ -454,6 +454,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public HeaderFooter Footer { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderFooter); } }
         public HeaderFooter SlideNumber { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderSlideNumber); } }
+        public HeaderFooter DateAndTime { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderDate); } }
     }
 
     /// <summary>A footer or slide number: Visible puts the layout's placeholder on the slide (or takes it off).</summary>
