@@ -168,9 +168,8 @@ namespace ObdeTor.Host
             for (int i = 1; i <= slide.Shapes.Count; i++)
                 if (slide.Shapes[i].Name == words[0]) table = slide.Shapes[i];
             if (table == null || table.HasTable != MsoTriState.msoTrue) return "error: no table " + words[0] + " on slide " + slide.SlideIndex;
-            int row = int.Parse(words[1], CultureInfo.InvariantCulture), column = int.Parse(words[2], CultureInfo.InvariantCulture);
-            table.Table.SelectCells(row, column, words.Count == 5 ? int.Parse(words[3], CultureInfo.InvariantCulture) : row,
-                                    words.Count == 5 ? int.Parse(words[4], CultureInfo.InvariantCulture) : column);
+            List<int> n = words.GetRange(1, words.Count - 1).ConvertAll(w => int.Parse(w, CultureInfo.InvariantCulture));
+            table.Table.SelectCells(n[0], n[1], n[n.Count - 2], n[n.Count - 1]);
             return "ok";
         }
 

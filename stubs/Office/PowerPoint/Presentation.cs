@@ -457,7 +457,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public HeaderFooter DateAndTime { get { return new HeaderFooter(_slide, PpPlaceholderType.ppPlaceholderDate); } }
     }
 
-    /// <summary>A footer or slide number: Visible puts the layout's placeholder on the slide (or takes it off).</summary>
+    /// <summary>A footer, date or slide number: Visible puts the layout's placeholder on the slide (or takes it off).</summary>
     public class HeaderFooter
     {
         private readonly Slide _slide;
