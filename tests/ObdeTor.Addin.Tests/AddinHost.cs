@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -54,7 +55,9 @@ namespace ObdeTor.Addin.Tests
             _form = form;
             Ui(() => StubSetHostWindow(_form.Handle));
             NewDeck();
+            int logged = LogText().Length;
             Ui(() => { Array custom = new object[0]; _connect.OnStartupComplete(ref custom); });
+            AwaitLicenceCheck(logged);
             Automation.AskPaused = true;   // the share question only where a test asks for it
         }
 
@@ -77,6 +80,7 @@ namespace ObdeTor.Addin.Tests
         /// <summary>Unloads the add-in and loads it again after start-up, as PowerPoint's COM Add-ins dialog does.</summary>
         public void Restart()
         {
+            int logged = LogText().Length;
             Ui(() =>
             {
                 Array custom = new object[0];
@@ -85,6 +89,28 @@ namespace ObdeTor.Addin.Tests
                 _connect.OnConnection(App, ext_ConnectMode.ext_cm_AfterStartup, addin, ref custom);
                 Automation = (IAutomation)addin.Object;
             });
+            AwaitLicenceCheck(logged);
+        }
+
+        /// <summary>
+        /// Waits for the licence check a start runs on a worker: under Mono a registry key that another
+        /// thread closes reads as empty, so the test goes on only once the worker logs its result.
+        /// </summary>
+        private void AwaitLicenceCheck(int logged)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            while (DateTime.UtcNow < end)
+            {
+                string log = LogText();
+                if (log.Substring(log.Length < logged ? 0 : logged).Contains(" off the main thread")) return;
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("the licence check did not log its result");
+        }
+
+        private string LogText()
+        {
+            return File.Exists(Automation.LogPath) ? File.ReadAllText(Automation.LogPath) : "";
         }
 
         public PowerPoint.Slide Slide => App.ActivePresentation.Slides[1];
