@@ -93,24 +93,32 @@ namespace ObdeTor.Addin.Tests
         }
 
         /// <summary>
-        /// Waits for the licence check a start runs on a worker: under Mono a registry key that another
-        /// thread closes reads as empty, so the test goes on only once the worker logs its result.
+        /// Waits for the licence check a start runs on a worker, and for its result on the UI thread:
+        /// under Mono a registry key that another thread closes reads as empty meanwhile.
         /// </summary>
         private void AwaitLicenceCheck(int logged)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
             while (DateTime.UtcNow < end)
             {
                 string log = LogText();
-                if (log.Substring(log.Length < logged ? 0 : logged).Contains(" off the main thread")) return;
+                if (log.Substring(log.Length < logged ? 0 : logged).Contains(" off the main thread"))
+                {
+                    Ui(() => { });   // the worker posts its result right after the line
+                    return;
+                }
                 Thread.Sleep(20);
             }
             throw new TimeoutException("the licence check did not log its result");
         }
 
+        /// <summary>The add-in's log, opened so that its writes are not refused while it is read.</summary>
         private string LogText()
         {
-            return File.Exists(Automation.LogPath) ? File.ReadAllText(Automation.LogPath) : "";
+            if (!File.Exists(Automation.LogPath)) return "";
+            using (var f = new FileStream(Automation.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var r = new StreamReader(f))
+                return r.ReadToEnd();
         }
 
         public PowerPoint.Slide Slide => App.ActivePresentation.Slides[1];
