@@ -453,10 +453,8 @@ namespace ObdeTor.Addin.Commands
             App.StartNewUndoEntry();
             ShapeRange sr = Selection.Shapes();
             if (sr == null) return;
-            for (int i = 1; i <= sr.Count; i++)
-            {
-                try { sr[i].ZOrder(cmd); } catch { }
-            }
+            // The whole range moves as one, so neighbouring selected shapes keep their order.
+            try { sr.ZOrder(cmd); } catch { }
 
             // Let the next keystroke through without dismissing.
             KeyboardHook.SkipNextDismiss = true;

@@ -175,6 +175,11 @@ namespace ObdeTor.Addin.Tests
             Assert.Equal(new[] { 100f, 100f, 100f }, W(s)); Assert.Equal(new[] { 50f, 50f, 50f }, H(s));
             Assert.Equal(new[] { 10f, 200f, 300f }, L(s));
             Assert.Equal("A,B,C", Selected());
+
+            reset(); _host.Ui(() => s[2].LockAspectRatio = MsoTriState.msoTrue);   // as a picture has it
+            _host.Click("ss_make_same_size");
+            Assert.Equal(new[] { 100f, 50f }, new[] { s[2].Width, s[2].Height });
+            Assert.Equal(MsoTriState.msoTrue, s[2].LockAspectRatio);
         }
 
         [Fact]
@@ -189,6 +194,8 @@ namespace ObdeTor.Addin.Tests
             _host.Click("ss_send_to_back"); Assert.Equal("A,B,C", Order());
             _host.Select(c);
             _host.Click("ss_send_backward"); Assert.Equal("A,C,B", Order());
+            _host.Select(a, c);   // neighbours in the stack move together
+            _host.Click("ss_bring_forward"); Assert.Equal("B,A,C", Order());
         }
 
         [Fact]
@@ -234,6 +241,14 @@ namespace ObdeTor.Addin.Tests
             _host.Select(cols);
             _host.Click("ss_group_columns");
             Assert.Equal("EG FH", groups());
+
+            // An unselected shape of the same name is left out.
+            _host.Box("A", 10, 400, 50, 40);
+            var near = _host.Box("A", 300, 300, 50, 40);
+            var b = _host.Box("B", 400, 305, 50, 40);
+            _host.Ui(() => { near.Select(MsoTriState.msoTrue); b.Select(MsoTriState.msoFalse); });
+            _host.Click("ss_group_rows");
+            Assert.Equal("A_dup1B", groups());
         }
 
         [Fact]

@@ -315,6 +315,23 @@ namespace Microsoft.Office.Interop.PowerPoint
             return g;
         }
 
+        /// <summary>Restacks the shapes as one: forward or backward each steps past the next shape that is
+        /// not in the range, to front or back they go together; their own order stays.</summary>
+        public void ZOrder(MsoZOrderCmd ZOrderCmd)
+        {
+            Func<Shape, List<Shape>> stack = s => s.ParentGroup != null ? s.ParentGroup.Children : s.Host.Items;
+            List<Shape> order = _shapes.OrderBy(s => stack(s).IndexOf(s)).ToList();
+            if (ZOrderCmd == MsoZOrderCmd.msoBringForward || ZOrderCmd == MsoZOrderCmd.msoSendToBack) order.Reverse();
+            foreach (Shape s in order)
+            {
+                List<Shape> list = stack(s);
+                int i = list.IndexOf(s);
+                if (ZOrderCmd == MsoZOrderCmd.msoBringForward && i + 1 < list.Count && _shapes.Contains(list[i + 1])) continue;
+                if (ZOrderCmd == MsoZOrderCmd.msoSendBackward && i > 0 && _shapes.Contains(list[i - 1])) continue;
+                s.ZOrder(ZOrderCmd);
+            }
+        }
+
         public void Select(MsoTriState Replace = MsoTriState.msoTrue)
         {
             if (_shapes.Count == 0) return;
