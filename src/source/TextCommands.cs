@@ -191,6 +191,7 @@ namespace ObdeTor.Addin.Commands
             var first = shapes[1];
 
             _fontName = ""; _fontSize = 0;
+            _fontBold = _fontItalic = Office.MsoTriState.msoTriStateMixed; _fontColor = -1;   // nothing picked up: left as they are
             _fillVisible = Office.MsoTriState.msoFalse; _lineVisible = Office.MsoTriState.msoFalse;
 
             try
@@ -243,9 +244,9 @@ namespace ObdeTor.Addin.Commands
                         var f = shp.TextFrame.TextRange.Font;
                         if (_fontName.Length > 0) f.Name = _fontName;
                         if (_fontSize > 0) f.Size = _fontSize;
-                        f.Bold = _fontBold;
-                        f.Italic = _fontItalic;
-                        f.Color.RGB = _fontColor;
+                        if (_fontBold != Office.MsoTriState.msoTriStateMixed) f.Bold = _fontBold;
+                        if (_fontItalic != Office.MsoTriState.msoTriStateMixed) f.Italic = _fontItalic;
+                        if (_fontColor >= 0) f.Color.RGB = _fontColor;
                     }
                 }
                 catch { }

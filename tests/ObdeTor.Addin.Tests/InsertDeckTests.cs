@@ -150,10 +150,11 @@ namespace ObdeTor.Addin.Tests
         public void FlagAsksForACountryAndInsertsTheCachedPicture()
         {
             string dir = Path.Combine(Path.GetTempPath(), "ss_flags");
-            string png = Path.Combine(dir, "fr.png");
-            bool newDir = !Directory.Exists(dir), mine = !File.Exists(png);   // the cache is the shared /tmp: undo only our part
+            string png = Path.Combine(dir, "fr.png"), gb = Path.Combine(dir, "gb.png");
+            bool newDir = !Directory.Exists(dir), mine = !File.Exists(png), mineGb = !File.Exists(gb);   // the cache is the shared /tmp: undo only our part
             Directory.CreateDirectory(dir);
             if (mine) using (var bmp = new Bitmap(30, 20)) bmp.Save(png, ImageFormat.Png);
+            if (mineGb) File.Copy(png, gb);
             try
             {
                 IAsyncResult r;
@@ -171,10 +172,15 @@ namespace ObdeTor.Addin.Tests
                 Assert.Equal(MsoShapeType.msoPicture, pic.Type);
                 Assert.Equal(new[] { 50f, 50f, 100f, 67f }, Box(pic));
                 Assert.Equal(new[] { pic.Name }, Selected());
+
+                Assert.Null(Input("ss_insert_flag", "UK", out r));   // the name's code GB, not the letters typed
+                _host.Finish(r);
+                Assert.Equal(2, All().Length);
             }
             finally
             {
                 if (mine) File.Delete(png);
+                if (mineGb) File.Delete(gb);
                 if (newDir && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
             }
         }
@@ -283,6 +289,11 @@ namespace ObdeTor.Addin.Tests
                 Assert.Equal(new[] { want.Last() }, Selected());
                 Assert.Equal(new[] { 138f, 108f, 24f, 24f }, Box(s.Last()));
             }
+
+            _host.Click("ss_cycle_harvey_ball"); _host.Click("ss_cycle_harvey_ball");
+            _host.Select(All()[1]);   // the 50% ball's trim, half its width
+            _host.Click("ss_cycle_harvey_ball");
+            Assert.All(All(), x => Assert.Equal(new[] { 138f, 108f, 24f, 24f }, Box(x)));
         }
 
         [Fact]

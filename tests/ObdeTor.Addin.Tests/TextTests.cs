@@ -201,6 +201,14 @@ namespace ObdeTor.Addin.Tests
                          new object[] { font.Name, font.Size, font.Bold, font.Italic, font.Color.RGB });
             Assert.Equal(new object[] { MsoTriState.msoTrue, Green, MsoTriState.msoTrue, Blue, 3f },
                          new object[] { dst.Fill.Visible, dst.Fill.ForeColor.RGB, dst.Line.Visible, dst.Line.ForeColor.RGB, dst.Line.Weight });
+
+            // A shape without text picks up no font: the target's own stays.
+            _host.Ui(() => { font.Bold = MsoTriState.msoFalse; font.Italic = MsoTriState.msoTrue; font.Color.RGB = Green; });
+            _host.Select(Line(10, 400, 200, 400));
+            _host.Click("ss_pickup_style");
+            _host.Select(dst);
+            _host.Click("ss_apply_style");
+            Assert.Equal(new object[] { MsoTriState.msoFalse, MsoTriState.msoTrue, Green }, new object[] { font.Bold, font.Italic, font.Color.RGB });
         }
 
         [Fact]
@@ -277,6 +285,13 @@ namespace ObdeTor.Addin.Tests
             Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, boxes.Select(Text).ToArray());
             Assert.Equal(new[] { 100f, 133.8f, 167.6f }, boxes.Select(s => (float)System.Math.Round(s.Top, 1)).ToArray());
             Assert.All(boxes, s => Assert.Equal(50f, s.Left));
+
+            // A first shape without text (a line) stays, and the text goes into the first text box.
+            var line = Line(400, 100, 500, 100);
+            _host.Select(line, boxes[0], boxes[1]);
+            _host.Click("ss_split_join_textboxes");
+            Assert.Equal("Alpha\rBeta", Text(boxes[0]));
+            Assert.Equal(new[] { boxes[0].Name, boxes[2].Name, line.Name }, _host.Slide.Shapes.Select(s => s.Name).ToArray());
         }
 
         [Fact]

@@ -163,8 +163,10 @@ internal static class HarveyBalls
                 try
                 {
                     string key = baseName + "|" + (int)Math.Round(sh.Left) + "," + (int)Math.Round(sh.Top);
+                    // A 50% ball's trim rectangle is half the ball's width.
+                    float w = parts[1] == "50" && nm.EndsWith("_trim", StringComparison.Ordinal) ? sh.Width * 2f : sh.Width;
                     if (seenKeys.Add(key))
-                        ballDefs.Add(new BallRef { BaseName = baseName, L = sh.Left, T = sh.Top, W = sh.Width, H = sh.Height });
+                        ballDefs.Add(new BallRef { BaseName = baseName, L = sh.Left, T = sh.Top, W = w, H = sh.Height });
                 }
                 catch { }
             }

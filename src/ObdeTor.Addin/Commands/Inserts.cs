@@ -125,7 +125,7 @@ namespace ObdeTor.Addin.Commands
         internal static string LookupCountryCode(string name)
         {
             name = name.Trim().ToUpperInvariant();
-            if (name.Length == 2) { return name; }   // already a 2-letter code
+            if (name.Length == 2 && !CountryCodes.ContainsKey(name)) { return name; }   // already a 2-letter code
             return CountryCodes.TryGetValue(name, out string c) ? c : "";
         }
 
@@ -315,10 +315,14 @@ namespace ObdeTor.Addin.Commands
                 catch { }
             }
 
-            PPT.Shape first = sr[1];
-            for (int i = sr.Count; i >= 2; i--)
+            // The text goes into the first shape that can hold it; shapes without text stay.
+            int firstIdx = 1;
+            while (firstIdx < sr.Count && sr[firstIdx].HasTextFrame != O.MsoTriState.msoTrue) { firstIdx++; }
+            PPT.Shape first = sr[firstIdx];
+            if (first.HasTextFrame != O.MsoTriState.msoTrue) { return; }
+            for (int i = sr.Count; i >= 1; i--)
             {
-                try { sr[i].Delete(); } catch { }
+                try { if (i != firstIdx && sr[i].HasTextFrame == O.MsoTriState.msoTrue) { sr[i].Delete(); } } catch { }
             }
 
             first.TextFrame.TextRange.Text = combined.ToString();
