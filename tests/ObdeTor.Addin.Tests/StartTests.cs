@@ -61,7 +61,7 @@ namespace ObdeTor.Addin.Tests
             foreach (var b in catalogue)
                 Assert.Equal(b.Keys == "" ? "(none)" : b.Keys, chords[b.Run]);
             Assert.Equal(new[] { "Align", "Space and Size", "Arrange and Select", "Text", "Format", "Clipboard", "Insert",
-                                 "Panel", "Tables", "Deck", "Clean-up", "Share", "Help" },
+                                 "Panel", "Tables", "Deck", "Share", "Clean-up", "Help" },
                          Ribbon.RibbonXml.Groups.Select(g => g.Label));
         }
 

@@ -131,7 +131,7 @@ namespace ObdeTor.Addin.Ribbon
             panelGroup.Buttons.Add(Extra("panelShortcuts", "Shortcuts", "PanelShortcuts", "", "The panel's Shortcuts page: every keyboard shortcut. Without the panel, keys.example/shortcuts.", "NumberingGallery", false));
             groups.Insert(insert < 0 ? groups.Count : insert + 1, panelGroup);
 
-            int print = groups.FindIndex(g => g.Label == "Print");
+            int print = groups.FindIndex(g => g.Label == MergedCategory["Print"]);
             var shareGroup = new RibbonGroup { Id = "ssGrp_Share", Label = "Share", ImageMso = "FileSendAsAttachment" };
             shareGroup.Buttons.Add(Extra("exportToExcel", "Export to Excel", "MacExportToExcel",
                 "Alt+Shift+X", "The selected text shapes as a grid in a new Excel workbook (and on the clipboard).", "FileSaveAs"));

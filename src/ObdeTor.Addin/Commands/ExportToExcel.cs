@@ -81,9 +81,9 @@ namespace ObdeTor.Addin.Commands
                     return;
                 }
                 dynamic excel = Activator.CreateInstance(excelType);
+                excel.Visible = true;   // shown first, so that a failure below leaves no hidden Excel running
                 dynamic book = excel.Workbooks.Add();
                 book.ActiveSheet.Paste(book.ActiveSheet.Range("A1"));
-                excel.Visible = true;
                 LastOutcome = "copied " + size + "; opened in Excel";
             }
             catch (Exception ex)

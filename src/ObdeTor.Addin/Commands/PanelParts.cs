@@ -43,7 +43,8 @@ namespace ObdeTor.Addin.Commands
             var replace = new Dictionary<string, XmlDocument>(System.StringComparer.OrdinalIgnoreCase);
             int removed = 0, licences = 0;
 
-            using (var zip = new ZipArchive(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read), ZipArchiveMode.Read))
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var zip = new ZipArchive(file, ZipArchiveMode.Read))
             {
                 var ct = Load(zip, ContentTypes);
                 var root = Load(zip, RootRels);

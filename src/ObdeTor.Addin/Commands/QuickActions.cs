@@ -129,8 +129,12 @@ namespace ObdeTor.Addin.Commands
 
             int n = sr.Count;
 
-            // Unique names so the selected shapes can be addressed by name when grouping.
+            // Unique names so the selected shapes can be addressed by name when grouping;
+            // the names of the slide's unselected shapes count as taken.
+            HashSet<int> selectedIds = new HashSet<int>();
+            for (int i = 1; i <= n; i++) selectedIds.Add(sr[i].Id);
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
+            for (int i = 1; i <= slide.Shapes.Count; i++) if (!selectedIds.Contains(slide.Shapes[i].Id)) seen.Add(slide.Shapes[i].Name);
             int dup = 1;
             for (int i = 1; i <= n; i++)
             {

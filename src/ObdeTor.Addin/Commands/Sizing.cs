@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 
 namespace ObdeTor.Addin.Commands
@@ -16,8 +17,12 @@ namespace ObdeTor.Addin.Commands
             float w = sr[1].Width, h = sr[1].Height;
             for (int i = 2; i <= sr.Count; i++)
             {
+                // Unlocked while sized: with a locked aspect ratio the height would rescale the width.
+                MsoTriState locked = sr[i].LockAspectRatio;
+                sr[i].LockAspectRatio = MsoTriState.msoFalse;
                 sr[i].Width = w;
                 sr[i].Height = h;
+                sr[i].LockAspectRatio = locked;
             }
             Selection.Restore(ids);
         }

@@ -433,7 +433,7 @@ namespace ObdeTor.Addin.Commands
             float icon = SYM_SIZE * 0.6f;
             float off = (SYM_SIZE - icon) / 2f;
             Shape picture = AddSvgAsPicture(sld, svg, x + off, y + off, icon, icon);
-            if (picture == null) return false;
+            if (picture == null) { oval.Delete(); return false; }
             GroupAndSelect(sld, oval, picture);
             return true;
         }
@@ -450,7 +450,7 @@ namespace ObdeTor.Addin.Commands
             float icon = SYM_SIZE * 0.6f;
             float off = (SYM_SIZE - icon) / 2f;
             Shape picture = AddSvgAsPicture(sld, svg, x + off, y + off, icon, icon);
-            if (picture == null) return false;
+            if (picture == null) { circle.Delete(); return false; }
             GroupAndSelect(sld, circle, picture);
             return true;
         }
@@ -538,17 +538,20 @@ namespace ObdeTor.Addin.Commands
                     if (selectedOnly && selectedIndices.Count > 0)
                     {
                         Presentation subset = App.Presentations.Add(MsoTriState.msoFalse);
-                        subset.PageSetup.SlideWidth = active.PageSetup.SlideWidth;
-                        subset.PageSetup.SlideHeight = active.PageSetup.SlideHeight;
-                        foreach (int idx in selectedIndices)
+                        try
                         {
-                            active.Slides[idx].Copy();
-                            subset.Slides.Paste(-1);
+                            subset.PageSetup.SlideWidth = active.PageSetup.SlideWidth;
+                            subset.PageSetup.SlideHeight = active.PageSetup.SlideHeight;
+                            foreach (int idx in selectedIndices)
+                            {
+                                active.Slides[idx].Copy();
+                                subset.Slides.Paste(-1);
+                            }
+                            subset.SaveAs(pptxPath,
+                                PpSaveAsFileType.ppSaveAsOpenXMLPresentation,
+                                MsoTriState.msoTriStateMixed);
                         }
-                        subset.SaveAs(pptxPath,
-                            PpSaveAsFileType.ppSaveAsOpenXMLPresentation,
-                            MsoTriState.msoTriStateMixed);
-                        subset.Close();
+                        finally { subset.Close(); }
                     }
                     else
                     {
