@@ -134,7 +134,7 @@ namespace ObdeTor.Addin.Commands
             HashSet<int> selectedIds = new HashSet<int>();
             for (int i = 1; i <= n; i++) selectedIds.Add(sr[i].Id);
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
-            for (int i = 1; i <= slide.Shapes.Count; i++) if (!selectedIds.Contains(slide.Shapes[i].Id)) seen.Add(slide.Shapes[i].Name);
+            foreach (Shape o in slide.Shapes) if (!selectedIds.Contains(o.Id)) seen.Add(o.Name);
             int dup = 1;
             for (int i = 1; i <= n; i++)
             {

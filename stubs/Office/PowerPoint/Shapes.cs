@@ -319,12 +319,11 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// not in the range, to front or back they go together; their own order stays.</summary>
         public void ZOrder(MsoZOrderCmd ZOrderCmd)
         {
-            Func<Shape, List<Shape>> stack = s => s.ParentGroup != null ? s.ParentGroup.Children : s.Host.Items;
-            List<Shape> order = _shapes.OrderBy(s => stack(s).IndexOf(s)).ToList();
+            List<Shape> order = _shapes.OrderBy(s => s.Stack.IndexOf(s)).ToList();
             if (ZOrderCmd == MsoZOrderCmd.msoBringForward || ZOrderCmd == MsoZOrderCmd.msoSendToBack) order.Reverse();
             foreach (Shape s in order)
             {
-                List<Shape> list = stack(s);
+                List<Shape> list = s.Stack;
                 int i = list.IndexOf(s);
                 if (ZOrderCmd == MsoZOrderCmd.msoBringForward && i + 1 < list.Count && _shapes.Contains(list[i + 1])) continue;
                 if (ZOrderCmd == MsoZOrderCmd.msoSendBackward && i > 0 && _shapes.Contains(list[i - 1])) continue;
@@ -741,10 +740,13 @@ namespace Microsoft.Office.Interop.PowerPoint
             return win;
         }
 
+        /// <summary>The z-order the shape stands in: its group's children, else its host's shapes.</summary>
+        internal List<Shape> Stack { get { return ParentGroup != null ? ParentGroup.Children : Host.Items; } }
+
         public void ZOrder(MsoZOrderCmd ZOrderCmd)
         {
             if (CellOwner != null || Deleted) throw Errors.Invalid("Shape.ZOrder", "This shape has no place in a z-order.");
-            List<Shape> list = ParentGroup != null ? ParentGroup.Children : Host.Items;
+            List<Shape> list = Stack;
             int i = list.IndexOf(this);
             int j = i;
             switch (ZOrderCmd)
