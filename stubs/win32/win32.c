@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Win32 user32/kernel32 functions ObdeTor imports (src/Native/NativeMethods.cs,
- * src/ObdeTor.Addin/Commands/PanelKeys.cs). There is no Windows here: this file is built twice,
+ * src/Commands/PanelKeys.cs). There is no Windows here: this file is built twice,
  * into libuser32.so and (with -DSTUB_KERNEL32) libkernel32.so, which Mono finds for
  * [DllImport("user32.dll")] through LD_LIBRARY_PATH. kernel32.dll is different: Mono's own
  * /etc/mono/config maps it to "__Internal" (the process itself), so libkernel32.so must be in the
