@@ -7,12 +7,11 @@ using ShapeRange = Microsoft.Office.Interop.PowerPoint.ShapeRange;
 
 namespace ObdeTor.Addin.Commands
 {
-    // Ops 55-58.
     internal static class QuickActions
     {
         private static Microsoft.Office.Interop.PowerPoint.Application App { get { return Selection.App; } }
 
-        // Op 55: swap the positions of the two selected shapes.
+        // Swap the positions of the two selected shapes.
         public static void SwapObjects()
         {
             App.StartNewUndoEntry();
@@ -25,7 +24,7 @@ namespace ObdeTor.Addin.Commands
             ObdeTor.Addin.Keyboard.KeyboardHook.SkipNextDismiss = true;
         }
 
-        // Op 56: select every object on the slide sharing the attributes the
+        // Select every object on the slide sharing the attributes the
         // selected shapes have in common (type, autoshape, fill, line, size).
         public static void SelectSimilar()
         {
@@ -107,9 +106,9 @@ namespace ObdeTor.Addin.Commands
             ObdeTor.Addin.Keyboard.KeyboardHook.SkipNextDismiss = true;
         }
 
-        // Op 57: group selected objects into overlapping-segment groups along rows.
+        // Group selected objects into overlapping-segment groups along rows.
         public static void GroupHorizontal() { GroupByOverlap(true); }
-        // Op 58: group selected objects into overlapping-segment groups along columns.
+        // Group selected objects into overlapping-segment groups along columns.
         public static void GroupVertical() { GroupByOverlap(false); }
 
         /// <summary>
@@ -175,8 +174,8 @@ namespace ObdeTor.Addin.Commands
                     }
                     if (near)
                     {
-                        int ra = parent[b], rb = parent[a];
-                        for (int i = 1; i <= n; i++) if (parent[i] == ra) parent[i] = rb;
+                        int rootB = parent[b], rootA = parent[a];
+                        for (int i = 1; i <= n; i++) if (parent[i] == rootB) parent[i] = rootA;
                     }
                 }
 

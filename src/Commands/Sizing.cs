@@ -4,10 +4,9 @@ using Microsoft.Office.Interop.PowerPoint;
 
 namespace ObdeTor.Addin.Commands
 {
-    // Ops 1-3.
     internal static class Sizing
     {
-        // Op 1: force all selected shapes to the first shape's width AND height.
+        // Force all selected shapes to the first shape's width AND height.
         public static void MakeSameSize()
         {
             Selection.App.StartNewUndoEntry();
@@ -27,7 +26,7 @@ namespace ObdeTor.Addin.Commands
             Selection.Restore(ids);
         }
 
-        // Op 2: equalize HEIGHT only, to the first shape. (Width left alone.)
+        // Equalize HEIGHT only, to the first shape. (Width left alone.)
         public static void MakeSameHeight()
         {
             Selection.App.StartNewUndoEntry();
@@ -39,7 +38,7 @@ namespace ObdeTor.Addin.Commands
             Selection.Restore(ids);
         }
 
-        // Op 3: equalize WIDTH only, to the first shape. (Height left alone.)
+        // Equalize WIDTH only, to the first shape. (Height left alone.)
         public static void MakeSameWidth()
         {
             Selection.App.StartNewUndoEntry();
