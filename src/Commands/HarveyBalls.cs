@@ -187,12 +187,12 @@ internal static class HarveyBalls
 
                     for (int j = slide.Shapes.Count; j >= 1; j--)
                     {
-                        Shape bg = slide.Shapes[j];
-                        string bn2 = bg.Name;
-                        bool nameMatch = bn2 == def.BaseName || bn2.StartsWith(def.BaseName + "_", StringComparison.Ordinal);
-                        bool overlaps = bg.Left < def.L + def.W + 1f && bg.Left + bg.Width > def.L - 1f
-                                     && bg.Top < def.T + def.H + 1f && bg.Top + bg.Height > def.T - 1f;
-                        if (nameMatch && overlaps) bg.Delete();
+                        Shape existing = slide.Shapes[j];
+                        string existingName = existing.Name;
+                        bool nameMatch = existingName == def.BaseName || existingName.StartsWith(def.BaseName + "_", StringComparison.Ordinal);
+                        bool overlaps = existing.Left < def.L + def.W + 1f && existing.Left + existing.Width > def.L - 1f
+                                     && existing.Top < def.T + def.H + 1f && existing.Top + existing.Height > def.T - 1f;
+                        if (nameMatch && overlaps) existing.Delete();
                     }
                     DeleteCompanionPie(slide, def.L, def.T, def.W, def.H);
 
@@ -317,7 +317,7 @@ internal static class HarveyBalls
 
             App.StartNewUndoEntry();
 
-            var firstChild = new List<PowerPoint.Shape>();
+            var created = new List<PowerPoint.Shape>();
             foreach (var box in targetBoxes)
             {
                 float dia = Math.Min(box[2], box[3]) * HarveyCellRatio;
@@ -326,17 +326,17 @@ internal static class HarveyBalls
                 float bT = box[1] + (box[3] - dia) / 2f;
                 try
                 {
-                    var child = RenderHarveyBallAt(slide, 0, DefaultColor, bL, bT, dia, dia);
-                    if (child != null) firstChild.Add(child);
+                    var newShape = RenderHarveyBallAt(slide, 0, DefaultColor, bL, bT, dia, dia);
+                    if (newShape != null) created.Add(newShape);
                 }
                 catch { }
             }
 
-            if (firstChild.Count == 0) return;
+            if (created.Count == 0) return;
             try
             {
-                firstChild[0].Select(MsoTriState.msoTrue);
-                for (int i = 1; i < firstChild.Count; i++) firstChild[i].Select(MsoTriState.msoFalse);
+                created[0].Select(MsoTriState.msoTrue);
+                for (int i = 1; i < created.Count; i++) created[i].Select(MsoTriState.msoFalse);
             }
             catch { }
         }

@@ -115,13 +115,13 @@ namespace ObdeTor.Addin.Commands
             {
                 try
                 {
-                    var font2 = shp.TextFrame.TextRange.Font;
-                    font2.Name = font;
-                    font2.Size = 12;
-                    font2.Bold = Office.MsoTriState.msoFalse;
-                    font2.Italic = Office.MsoTriState.msoFalse;
-                    font2.Color.RGB = Rgb(0, 0, 0);
-                    font2.Underline = Office.MsoTriState.msoFalse;
+                    var f = shp.TextFrame.TextRange.Font;
+                    f.Name = font;
+                    f.Size = 12;
+                    f.Bold = Office.MsoTriState.msoFalse;
+                    f.Italic = Office.MsoTriState.msoFalse;
+                    f.Color.RGB = Rgb(0, 0, 0);
+                    f.Underline = Office.MsoTriState.msoFalse;
                 }
                 catch { }
             }
@@ -140,7 +140,7 @@ namespace ObdeTor.Addin.Commands
             try
             {
                 color = App.ActivePresentation.SlideMaster.Theme.ThemeColorScheme
-                    .Colors((Office.MsoThemeColorSchemeIndex)(5 + _accentIdx - 1)).RGB;
+                    .Colors(Office.MsoThemeColorSchemeIndex.msoThemeAccent1 + (_accentIdx - 1)).RGB;
             }
             catch { color = Rgb(0, 0x33, 0x8D); }
 
@@ -275,7 +275,7 @@ namespace ObdeTor.Addin.Commands
             var shapes = Selection.Shapes();
             if (shapes == null) return;
 
-            var text = Selection.Capture();
+            var ids = Selection.Capture();
             for (int i = 1; i <= shapes.Count; i++)
             {
                 try
@@ -285,7 +285,7 @@ namespace ObdeTor.Addin.Commands
                 }
                 catch { }
             }
-            Selection.Restore(text);
+            Selection.Restore(ids);
         }
 
         public static void ListLineSpacing()

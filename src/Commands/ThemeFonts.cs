@@ -47,10 +47,10 @@ namespace ObdeTor.Addin.Commands
                 var st = new Scan();
 
                 // Deck theme: the first slide's master.
-                PowerPoint.Presentation mwPres = App.ActivePresentation;
-                PowerPoint.Master mstMst = mwPres.SlideMaster;
-                if (mwPres.Slides.Count > 0) { try { mstMst = mwPres.Slides[1].Master; } catch { } }
-                if (!ReadFaces(mstMst, out st.DeckMajor, out st.DeckMinor)) return;
+                PowerPoint.Presentation pres = App.ActivePresentation;
+                PowerPoint.Master mstDeck = pres.SlideMaster;
+                if (pres.Slides.Count > 0) { try { mstDeck = pres.Slides[1].Master; } catch { } }
+                if (!ReadFaces(mstDeck, out st.DeckMajor, out st.DeckMinor)) return;
 
                 // dry pass: count what the rewrite WOULD change
                 ScanDeck(st);
@@ -90,31 +90,31 @@ namespace ObdeTor.Addin.Commands
         // Each slide is scanned against its own master's theme fonts.
         private static void ScanDeck(Scan st)
         {
-            foreach (PowerPoint.Slide sldSld in App.ActivePresentation.Slides)
+            foreach (PowerPoint.Slide sld in App.ActivePresentation.Slides)
             {
-                PowerPoint.Master mstSlideMst = null;
-                try { mstSlideMst = sldSld.Master; } catch { }
-                if (mstSlideMst == null) continue;
+                PowerPoint.Master mstSlide = null;
+                try { mstSlide = sld.Master; } catch { }
+                if (mstSlide == null) continue;
 
-                if (!ReadFaces(mstSlideMst, out st.MajorFace, out st.MinorFace)) continue;
+                if (!ReadFaces(mstSlide, out st.MajorFace, out st.MinorFace)) continue;
 
                 if (!string.Equals(st.MajorFace, st.DeckMajor, StringComparison.OrdinalIgnoreCase)
                     || !string.Equals(st.MinorFace, st.DeckMinor, StringComparison.OrdinalIgnoreCase))
                     st.Mixed = true;
 
-                ScanSlide(sldSld, st);
+                ScanSlide(sld, st);
             }
         }
 
-        private static void ScanSlide(PowerPoint.Slide sldSld, Scan st)
+        private static void ScanSlide(PowerPoint.Slide sld, Scan st)
         {
             int slCount = 0;
-            try { slCount = sldSld.Shapes.Count; } catch { }
+            try { slCount = sld.Shapes.Count; } catch { }
             if (slCount == 0) return;
 
             // Text shapes, groups included, through TextFrame2.
             List<PowerPoint.Shape> leaves = null;
-            try { leaves = Selection.TextLeaves(sldSld.Shapes.Range()); } catch { }
+            try { leaves = Selection.TextLeaves(sld.Shapes.Range()); } catch { }
 
             if (leaves != null)
             {
@@ -133,7 +133,7 @@ namespace ObdeTor.Addin.Commands
             {
                 try
                 {
-                    PowerPoint.Shape shpTab = sldSld.Shapes[i];
+                    PowerPoint.Shape shpTab = sld.Shapes[i];
                     if (shpTab.HasTable != Office.MsoTriState.msoTrue) continue;
                     int iRows = shpTab.Table.Rows.Count;
                     int iCols = shpTab.Table.Columns.Count;
@@ -187,10 +187,10 @@ namespace ObdeTor.Addin.Commands
             try
             {
                 if (shp.Type != Office.MsoShapeType.msoPlaceholder) return false;
-                PowerPoint.PpPlaceholderType ppt = shp.PlaceholderFormat.Type;
-                return ppt == PowerPoint.PpPlaceholderType.ppPlaceholderTitle
-                    || ppt == PowerPoint.PpPlaceholderType.ppPlaceholderCenterTitle
-                    || ppt == PowerPoint.PpPlaceholderType.ppPlaceholderVerticalTitle;
+                PowerPoint.PpPlaceholderType phType = shp.PlaceholderFormat.Type;
+                return phType == PowerPoint.PpPlaceholderType.ppPlaceholderTitle
+                    || phType == PowerPoint.PpPlaceholderType.ppPlaceholderCenterTitle
+                    || phType == PowerPoint.PpPlaceholderType.ppPlaceholderVerticalTitle;
             }
             catch { return false; }
         }
