@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Automation;
-using AV = System.Windows.Automation.AutomationElement;
 
 namespace ObdeTor.Addin.Commands
 {
@@ -142,7 +141,7 @@ namespace ObdeTor.Addin.Commands
 
             try
             {
-                AV menu = null;
+                AutomationElement menu = null;
                 for (var t = 0; t < 8 && menu == null; t++) { Thread.Sleep(150); menu = FindMenu(main); }
                 if (menu == null) { Log.Info("pane: no ObdeTor menu on the Home tab"); return false; }
 
@@ -151,7 +150,7 @@ namespace ObdeTor.Addin.Commands
                 var pid = 0;
                 try { pid = main.Current.ProcessId; } catch { }
 
-                AV item = null;
+                AutomationElement item = null;
                 string which = "";
                 for (var t = 0; t < 12 && item == null; t++)
                 {
@@ -183,7 +182,7 @@ namespace ObdeTor.Addin.Commands
 
         /// <summary>The Home tab's ObdeTor menu, narrowed to the button that expands it and
         /// expanded if need be.</summary>
-        static AV FindMenu(AutomationElement main)
+        static AutomationElement FindMenu(AutomationElement main)
         {
             var group = FindDescendant(main, MenuName, ControlType.Group);
             if (group == null) return null;
@@ -209,10 +208,10 @@ namespace ObdeTor.Addin.Commands
         }
 
         /// <summary>The expandable element that carries the name and is not a group, tab, pane or window.</summary>
-        static AV FindExpander(AV scope, string name)
+        static AutomationElement FindExpander(AutomationElement scope, string name)
         {
-            var byName = new PropertyCondition(AV.NameProperty, name);
-            foreach (AV el in scope.FindAll(TreeScope.Descendants, byName))
+            var byName = new PropertyCondition(AutomationElement.NameProperty, name);
+            foreach (AutomationElement el in scope.FindAll(TreeScope.Descendants, byName))
             {
                 ControlType type;
                 try { type = el.Current.ControlType; } catch { continue; }
@@ -223,7 +222,7 @@ namespace ObdeTor.Addin.Commands
             return null;
         }
 
-        static AV FindItem(AutomationElement main, int pid, string name)
+        static AutomationElement FindItem(AutomationElement main, int pid, string name)
         {
             foreach (var type in new[] { ControlType.MenuItem, ControlType.Button })
                 foreach (var popup in Popups(pid))
@@ -235,29 +234,29 @@ namespace ObdeTor.Addin.Commands
         }
 
         /// <summary>The top-level windows of PowerPoint's own process, where its menus open.</summary>
-        static List<AV> Popups(int pid)
+        static List<AutomationElement> Popups(int pid)
         {
-            var list = new List<AV>();
+            var list = new List<AutomationElement>();
             if (pid == 0) return list;
             try
             {
-                var byOwner = new PropertyCondition(AV.ProcessIdProperty, pid);
-                foreach (AV w in AV.RootElement.FindAll(TreeScope.Children, byOwner)) list.Add(w);
+                var byOwner = new PropertyCondition(AutomationElement.ProcessIdProperty, pid);
+                foreach (AutomationElement w in AutomationElement.RootElement.FindAll(TreeScope.Children, byOwner)) list.Add(w);
             }
             catch (Exception ex) { Log.Error("PaneToggle popups", ex); }
             return list;
         }
 
-        static bool CanExpand(AV e) { object p; return e.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out p); }
-        static bool CanInvoke(AV e) { object p; return e.TryGetCurrentPattern(InvokePattern.Pattern, out p); }
-        static void Expand(AV e) { try { ((ExpandCollapsePattern)e.GetCurrentPattern(ExpandCollapsePattern.Pattern)).Expand(); } catch (Exception ex) { Log.Error("PaneToggle expand", ex); } }
-        static void Collapse(AV e) { try { ((ExpandCollapsePattern)e.GetCurrentPattern(ExpandCollapsePattern.Pattern)).Collapse(); } catch { } }
+        static bool CanExpand(AutomationElement e) { object p; return e.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out p); }
+        static bool CanInvoke(AutomationElement e) { object p; return e.TryGetCurrentPattern(InvokePattern.Pattern, out p); }
+        static void Expand(AutomationElement e) { try { ((ExpandCollapsePattern)e.GetCurrentPattern(ExpandCollapsePattern.Pattern)).Expand(); } catch (Exception ex) { Log.Error("PaneToggle expand", ex); } }
+        static void Collapse(AutomationElement e) { try { ((ExpandCollapsePattern)e.GetCurrentPattern(ExpandCollapsePattern.Pattern)).Collapse(); } catch { } }
 
-        static AV FindById(AV scope, string id, ControlType type)
+        static AutomationElement FindById(AutomationElement scope, string id, ControlType type)
         {
             var cond = new AndCondition(
-                new PropertyCondition(AV.AutomationIdProperty, id),
-                new PropertyCondition(AV.ControlTypeProperty, type));
+                new PropertyCondition(AutomationElement.AutomationIdProperty, id),
+                new PropertyCondition(AutomationElement.ControlTypeProperty, type));
             return scope.FindFirst(TreeScope.Descendants, cond);
         }
 
@@ -266,7 +265,7 @@ namespace ObdeTor.Addin.Commands
         /// of the buttons.</summary>
         static bool PressOnPanelTab(AutomationElement main, string[] buttons)
         {
-            AV mine = null, selectedBefore = null;
+            AutomationElement mine = null, selectedBefore = null;
             for (var t = 0; t < 5 && mine == null; t++)
             {
                 if (t > 0) Thread.Sleep(200);
@@ -301,7 +300,7 @@ namespace ObdeTor.Addin.Commands
 
         /// <summary>The panel's tab to press; the tab the user was on is returned through
         /// <paramref name="selectedBefore"/>. Null unless there are several panel tabs.</summary>
-        static AV FindPanelTab(AutomationElement main, out AV selectedBefore)
+        static AutomationElement FindPanelTab(AutomationElement main, out AutomationElement selectedBefore)
         {
             selectedBefore = SelectedTab(main);
 
@@ -311,7 +310,7 @@ namespace ObdeTor.Addin.Commands
             if (mine.Count == 1) return null;
 
             // Several: the one shown, else the first one, shown now.
-            AV shown = null;
+            AutomationElement shown = null;
             foreach (var t in mine) if (IsSelected(t)) { shown = t; break; }
             if (shown == null) { shown = mine[0]; Select(shown); Thread.Sleep(300); }
 
@@ -319,20 +318,20 @@ namespace ObdeTor.Addin.Commands
             var ours = FindDescendant(main, OurGroup, ControlType.Group) != null;
             foreach (var t in mine)
             {
-                var isOurs = System.Windows.Automation.Automation.Compare(t, shown);
-                if (ours ? !isOurs : isOurs) return t;
+                var isShown = System.Windows.Automation.Automation.Compare(t, shown);
+                if (ours ? !isShown : isShown) return t;
             }
             return null;
         }
 
-        static AV SelectedTab(AutomationElement main)
+        static AutomationElement SelectedTab(AutomationElement main)
         {
-            var tabs = new PropertyCondition(AV.ControlTypeProperty, ControlType.TabItem);
-            foreach (AV t in main.FindAll(TreeScope.Descendants, tabs)) if (IsSelected(t)) return t;
+            var tabs = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.TabItem);
+            foreach (AutomationElement t in main.FindAll(TreeScope.Descendants, tabs)) if (IsSelected(t)) return t;
             return null;
         }
 
-        static bool IsSelected(AV tab)
+        static bool IsSelected(AutomationElement tab)
         {
             try
             {
@@ -342,7 +341,7 @@ namespace ObdeTor.Addin.Commands
             catch { return false; }
         }
 
-        static void Select(AV tab)
+        static void Select(AutomationElement tab)
         {
             try
             {
@@ -357,7 +356,7 @@ namespace ObdeTor.Addin.Commands
         internal static string Via = "";
 
         /// <summary>Select the tab of that name.</summary>
-        internal static bool SelectTab(AV main, string name)
+        internal static bool SelectTab(AutomationElement main, string name)
         {
             var tab = FindDescendant(main, name, ControlType.TabItem);
             if (tab == null) return false;
@@ -366,7 +365,7 @@ namespace ObdeTor.Addin.Commands
         }
 
         /// <summary>Press the close button of the pane of that name.</summary>
-        internal static bool ClosePane(AV main, string name)
+        internal static bool ClosePane(AutomationElement main, string name)
         {
             var pane = FindDescendant(main, name, ControlType.Pane);
             if (pane == null) return false;
@@ -414,27 +413,27 @@ namespace ObdeTor.Addin.Commands
             return "tabs=" + tabs + ";pane=" + (open ? "yes" : "no");
         }
 
-        static AV MainWindow()
+        static AutomationElement MainWindow()
         {
-            try { return AV.FromHandle(new IntPtr(Connect.App.HWND)); }
+            try { return AutomationElement.FromHandle(new IntPtr(Connect.App.HWND)); }
             catch (Exception ex) { Log.Error("PaneToggle main window", ex); return null; }
         }
 
-        static List<AV> Tabs(AutomationElement main, string name)
+        static List<AutomationElement> Tabs(AutomationElement main, string name)
         {
             var cond = new AndCondition(
-                new PropertyCondition(AV.NameProperty, name),
-                new PropertyCondition(AV.ControlTypeProperty, ControlType.TabItem));
-            var list = new List<AV>();
-            foreach (AV t in main.FindAll(TreeScope.Descendants, cond)) list.Add(t);
+                new PropertyCondition(AutomationElement.NameProperty, name),
+                new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.TabItem));
+            var list = new List<AutomationElement>();
+            foreach (AutomationElement t in main.FindAll(TreeScope.Descendants, cond)) list.Add(t);
             return list;
         }
 
-        static AV FindDescendant(AV scope, string name, ControlType type)
+        static AutomationElement FindDescendant(AutomationElement scope, string name, ControlType type)
         {
             var cond = new AndCondition(
-                new PropertyCondition(AV.NameProperty, name),
-                new PropertyCondition(AV.ControlTypeProperty, type));
+                new PropertyCondition(AutomationElement.NameProperty, name),
+                new PropertyCondition(AutomationElement.ControlTypeProperty, type));
             return scope.FindFirst(TreeScope.Descendants, cond);
         }
     }

@@ -21,7 +21,7 @@ namespace ObdeTor.Addin.Commands
         static bool _checked;
         static bool _supported;
         static bool _dry;
-        static string _actions = "";
+        static string _reason = "";
 
         const uint KEYEVENTF_KEYUP = 2;
         const byte VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12;
@@ -58,13 +58,13 @@ namespace ObdeTor.Addin.Commands
         /// <summary>How it is decided, for a health report: the file said it has the key, or not, or it could not be read.</summary>
         public static string Status
         {
-            get { lock (Gate) { if (!_checked) Check(); return _supported ? "yes" + (_dry ? " (dry)" : "") : "no" + (_actions.Length > 0 ? " (" + _actions + ")" : ""); } }
+            get { lock (Gate) { if (!_checked) Check(); return _supported ? "yes" + (_dry ? " (dry)" : "") : "no" + (_reason.Length > 0 ? " (" + _reason + ")" : ""); } }
         }
 
         /// <summary>The pane did not react to the key this session: the button from now on.</summary>
         public static void Failed(string what)
         {
-            lock (Gate) { _supported = false; _dry = false; _actions = "the pane did not react to the key for " + what; }
+            lock (Gate) { _supported = false; _dry = false; _reason = "the pane did not react to the key for " + what; }
             Log.Info("panel keys: " + what + ": no reaction in time; the tab's buttons from now on");
         }
 
@@ -76,9 +76,9 @@ namespace ObdeTor.Addin.Commands
             lock (Gate)
             {
                 _dry = m == "dry";
-                if (m == "on" || m == "dry") { _checked = true; _supported = true; _actions = ""; }
-                else if (m == "off") { _checked = true; _supported = false; _actions = "switched off by the harness"; }
-                else { _checked = false; _supported = false; _actions = ""; }
+                if (m == "on" || m == "dry") { _checked = true; _supported = true; _reason = ""; }
+                else if (m == "off") { _checked = true; _supported = false; _reason = "switched off by the harness"; }
+                else { _checked = false; _supported = false; _reason = ""; }
             }
             return Status;
         }
@@ -97,14 +97,14 @@ namespace ObdeTor.Addin.Commands
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     body = reader.ReadToEnd();
                 _supported = body.IndexOf("\"togglePanel\"", StringComparison.Ordinal) >= 0;
-                _actions = _supported ? "" : "no togglePanel action in the pane's shortcut file";
+                _reason = _supported ? "" : "no togglePanel action in the pane's shortcut file";
                 Log.Info("panel keys: " + (_supported ? "the pane has them" : "the pane has none yet"));
             }
             catch (Exception ex)
             {
                 _supported = false;
-                _actions = "shortcut file not read: " + ex.Message.Trim();
-                Log.Info("panel keys: " + _actions);
+                _reason = "shortcut file not read: " + ex.Message.Trim();
+                Log.Info("panel keys: " + _reason);
             }
         }
 

@@ -126,7 +126,7 @@ namespace ObdeTor.Addin.Commands
             {
                 var slide = Selection.CurrentSlide();
                 if (slide == null) return false;
-                float slideH = (float)Connect.App.ActivePresentation.PageSetup.SlideHeight;
+                float slideH = Connect.App.ActivePresentation.PageSetup.SlideHeight;
                 float x = 20f;
                 foreach (Shape existing in slide.Shapes)
                 {
@@ -135,7 +135,7 @@ namespace ObdeTor.Addin.Commands
                         x = existing.Left + existing.Width + 20f;
                 }
                 Microsoft.Office.Interop.PowerPoint.Shape box = slide.Shapes.AddTextbox(
-                    MsoTextOrientation.msoTextOrientationHorizontal, (float)x, (float)(slideH - 40f), 10f, 10f);
+                    MsoTextOrientation.msoTextOrientationHorizontal, x, slideH - 40f, 10f, 10f);
                 box.Name = "Sticker_" + stickerText + "_" + DateTime.Now.ToString("HHmmss", CultureInfo.InvariantCulture);
 
                 TextFrame tf = box.TextFrame;
