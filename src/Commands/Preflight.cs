@@ -110,7 +110,7 @@ namespace ObdeTor.Addin.Commands
                     // Draft stamps are recognised by their alternative text.
                     string alt = "";
                     try { alt = s.AlternativeText; } catch { }
-                    if (alt == "obdetor:draft-stamp")
+                    if (alt == DeckTools.DraftStampTag)
                     {
                         Flag(hit, shp, ChkStamps, s);
                         AddName(ref nameList[ChkStamps], StampLabel(s));

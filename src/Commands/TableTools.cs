@@ -141,16 +141,16 @@ namespace ObdeTor.Addin.Commands
                 for (int c = 1; c <= cols && okBoxes; c++)
                 {
                     if (rMap[r, c] != r || cMap[r, c] != c) continue;
-                    int c0 = c;
-                    while (c0 < cols && rMap[r, c0 + 1] == r && cMap[r, c0 + 1] == c) c0++;
-                    int r0 = r;
-                    while (r0 < rows && rMap[r0 + 1, c] == r && cMap[r0 + 1, c] == c) r0++;
+                    int cLast = c;
+                    while (cLast < cols && rMap[r, cLast + 1] == r && cMap[r, cLast + 1] == c) cLast++;
+                    int rLast = r;
+                    while (rLast < rows && rMap[rLast + 1, c] == r && cMap[rLast + 1, c] == c) rLast++;
 
                     Microsoft.Office.Interop.PowerPoint.Shape box = null;
                     try
                     {
                         box = AddCellTextBox(sld, tbl.Cell(r, c), txt[r, c],
-                            tblLeft + colOff[c], tblTop + rowOff[r], colOff[c0 + 1] - colOff[c], rowOff[r0 + 1] - rowOff[r]);
+                            tblLeft + colOff[c], tblTop + rowOff[r], colOff[cLast + 1] - colOff[c], rowOff[rLast + 1] - rowOff[r]);
                     }
                     catch { box = null; }
                     if (box == null) { okBoxes = false; break; }
@@ -445,7 +445,7 @@ namespace ObdeTor.Addin.Commands
                 ord[k + 1] = p;
             }
             float[] bLo = new float[n + 1], bSize = new float[n + 1];
-            int[] keeper = new int[n + 1];
+            int[] homeOf = new int[n + 1];
             int nf = 0;
             for (int oi = 1; oi <= n; oi++)
             {
@@ -476,37 +476,37 @@ namespace ObdeTor.Addin.Commands
                     bSize[nf] = ext[j];
                     home = nf;
                 }
-                keeper[j] = home;
+                homeOf[j] = home;
             }
 
-            int[] rank = new int[nf + 1];
+            int[] byCenter = new int[nf + 1];
             band = new int[n + 1];
-            for (int f = 1; f <= nf; f++) rank[f] = f;
+            for (int f = 1; f <= nf; f++) byCenter[f] = f;
             for (int f = 2; f <= nf; f++)
             {
-                int p = rank[f];
+                int p = byCenter[f];
                 int k = f - 1;
                 while (k >= 1)
                 {
-                    if (bLo[rank[k]] + bSize[rank[k]] / 2f <= bLo[p] + bSize[p] / 2f) break;
-                    rank[k + 1] = rank[k]; k--;
+                    if (bLo[byCenter[k]] + bSize[byCenter[k]] / 2f <= bLo[p] + bSize[p] / 2f) break;
+                    byCenter[k + 1] = byCenter[k]; k--;
                 }
-                rank[k + 1] = p;
+                byCenter[k + 1] = p;
             }
-            int[] band2 = new int[nf + 1];
-            for (int r = 1; r <= nf; r++) band2[rank[r]] = r;
+            int[] rankOf = new int[nf + 1];
+            for (int r = 1; r <= nf; r++) rankOf[byCenter[r]] = r;
 
             lo = new float[nf + 1];
             hi = new float[nf + 1];
             for (int f = 1; f <= nf; f++)
             {
-                lo[band2[f]] = bLo[f];
-                hi[band2[f]] = bLo[f] + bSize[f];
+                lo[rankOf[f]] = bLo[f];
+                hi[rankOf[f]] = bLo[f] + bSize[f];
             }
             for (int j = 1; j <= n; j++)
             {
-                int home = keeper[j];
-                int pick = band2[home];
+                int home = homeOf[j];
+                int pick = rankOf[home];
                 band[j] = pick;
                 bool merged = false;
                 for (int f = 1; f <= nf; f++)
