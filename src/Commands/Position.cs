@@ -62,11 +62,11 @@ namespace ObdeTor.Addin.Commands
                 {
                     var shape = sel[i];
                     if (shape.Type == Microsoft.Office.Core.MsoShapeType.msoGroup) continue;
-                    var lock_ = shape.LockAspectRatio;
+                    var prevLock = shape.LockAspectRatio;
                     shape.LockAspectRatio = Microsoft.Office.Core.MsoTriState.msoFalse;
                     shape.Width = _width;
                     shape.Height = _height;
-                    shape.LockAspectRatio = lock_;
+                    shape.LockAspectRatio = prevLock;
                 }
                 catch { }
             }

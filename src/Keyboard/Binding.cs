@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using Office = Microsoft.Office.Core;
-using ComIAdvise = System.Runtime.InteropServices.ComTypes.IConnectionPoint;
 using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 using ObdeTor.Addin.Commands;

@@ -120,11 +120,11 @@ namespace ObdeTor.Addin.Keyboard
 
                 // AltGr arrives as Ctrl+Alt with the right Alt down: when that chord types a
                 // character on the current layout, let it through.
-                bool ctrl2  = IsDown(NativeMethods.VK_CONTROL);
-                bool shift2 = IsDown(NativeMethods.VK_SHIFT);
-                bool alt2   = IsDown(NativeMethods.VK_MENU);
-                if (ctrl2 && alt2 && IsDown(NativeMethods.VK_RMENU) &&
-                    ChordTypesChar(vk, shift2, NativeMethods.GetKeyboardLayout(0)))
+                bool ctrl  = IsDown(NativeMethods.VK_CONTROL);
+                bool shift = IsDown(NativeMethods.VK_SHIFT);
+                bool alt   = IsDown(NativeMethods.VK_MENU);
+                if (ctrl && alt && IsDown(NativeMethods.VK_RMENU) &&
+                    ChordTypesChar(vk, shift, NativeMethods.GetKeyboardLayout(0)))
                 {
                     return NativeMethods.CallNextHookEx(_hook, nCode, wParam, lParam);
                 }
@@ -132,7 +132,7 @@ namespace ObdeTor.Addin.Keyboard
                 // Auto-repeat state flows to whichever binding matches.
                 KeyIsRepeat = (l & 0x40000000L) != 0;   // previous key state: down
 
-                if (Router.Route(vk, ctrl2, shift2, alt2))
+                if (Router.Route(vk, ctrl, shift, alt))
                     return (IntPtr)1;
 
                 return NativeMethods.CallNextHookEx(_hook, nCode, wParam, lParam);

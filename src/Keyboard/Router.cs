@@ -10,7 +10,7 @@ namespace ObdeTor.Addin.Keyboard
     internal static class Router
     {
         // Lookup key: modifier mask (bit0=ctrl, bit1=shift, bit2=alt) + virtual keycode.
-        private static long Key(Mods mods, int vk) { return ((long)(int)mods << 16) | (vk & 0xffff); }
+        private static long Key(Mods mods, int vk) { return ((long)mods << 16) | (vk & 0xffff); }
 
         // Last registration wins the routing lookup, so BuildTable below registers in a
         // fixed order.
@@ -40,7 +40,7 @@ namespace ObdeTor.Addin.Keyboard
         // Keyboard-hook entry point.
         public static bool Route(int vkCode, bool ctrl, bool shift, bool alt)
         {
-            var mods = (Mods)((ctrl ? 1 : 0) | (shift ? 2 : 0) | (alt ? 4 : 0));
+            var mods = (ctrl ? Mods.Ctrl : Mods.None) | (shift ? Mods.Shift : Mods.None) | (alt ? Mods.Alt : Mods.None);
             if (mods == Mods.None) return false;
             Binding b;
             if (!Table.TryGetValue(Key(mods, vkCode), out b) || !b.Ported) return false;  // not ours -> let Windows have it

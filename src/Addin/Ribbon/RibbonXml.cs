@@ -192,7 +192,7 @@ namespace ObdeTor.Addin.Ribbon
         {
             StringBuilder xml = new StringBuilder();
             xml.Append("<customUI xmlns=\"http://schemas.microsoft.com/office/2009/07/customui\" onLoad=\"OnRibbonLoad\">");
-            xml.Append("<ribbon" + "><tabs><tab id=\"").Append(TabId).Append("\" label=\"")
+            xml.Append("<ribbon><tabs><tab id=\"").Append(TabId).Append("\" label=\"")
                .Append(Esc(TabLabel)).Append("\">");
             foreach (RibbonGroup group in groups)
             {
