@@ -7,7 +7,7 @@ namespace ObdeTor.Addin.Commands
 {
     /// <summary>
     /// Plain-text and Excel paste handlers:
-    ///   PasteUnformattedText — Ctrl+Shift+V.
+    ///   PasteUnformattedText — Ctrl+Alt+T.
     ///       In a text edit it inserts the clipboard as plain text at the caret.
     ///       Otherwise it adds a new textbox holding the text and auto-fits it.
     ///   PasteFromExcel — Ctrl+V when the clipboard has tab/newline content.
@@ -37,7 +37,7 @@ namespace ObdeTor.Addin.Commands
         }
 
         /// <summary>
-        /// Ctrl+Shift+V — paste as plain text, no formatting. In a text edit inserts
+        /// Ctrl+Alt+T — paste as plain text, no formatting. In a text edit inserts
         /// at the caret (replacing any selection); otherwise creates a new textbox.
         /// </summary>
         public static void PasteUnformattedText()
